@@ -1,6 +1,28 @@
+using System.Collections.ObjectModel;
 using FenriTra.App.Models;
 
 namespace FenriTra.App.Services;
+
+public interface ILoggingService
+{
+    ObservableCollection<LogEntry> Entries { get; }
+
+    void SetLogDirectory(string path);
+
+    void SetDebugLoggingEnabled(bool enabled);
+
+    void Info(string message);
+
+    void Debug(string message);
+
+    void ModDebug(string message);
+
+    void Warn(string message);
+
+    void Error(string message);
+
+    void Error(string message, Exception exception);
+}
 
 public interface IServerCatalogService
 {

@@ -38,7 +38,7 @@ public sealed class MockSteamWorkshopService : ISteamWorkshopService
         return Task.FromResult(new WorkshopItemStatusResult
         {
             WorkshopId = workshopId,
-            Status = installedPath is null ? WorkshopItemStatus.NotFound : WorkshopItemStatus.Installed,
+            Status = installedPath is null ? WorkshopItemStatus.Missing : WorkshopItemStatus.Installed,
             SubscriptionState = installedPath is null ? SubscriptionState.NotSubscribed : SubscriptionState.Subscribed,
             InstallState = installedPath is null ? InstallState.NotInstalled : InstallState.Installed,
             InstalledFolder = installedPath,
@@ -88,8 +88,8 @@ public sealed class MockSteamWorkshopService : ISteamWorkshopService
         // item still shows as installed afterwards.
         return Task.FromResult(new WorkshopUnsubscribeResult(
             WorkshopId: workshopId,
-            IsSuccessful: true,
-            IsAlreadyUnsubscribed: false,
+            Success: true,
+            WasSubscribed: true,
             Message: "Mock workshop service accepted unsubscribe."));
     }
 

@@ -80,7 +80,7 @@ public sealed class ModValidationService : IModValidationService
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList(),
             cancellationToken,
-            offlineMode: !useApiFreshness);
+            forceFreshnessCheck: useApiFreshness && settings.EnableSteamWorkshopFreshnessCheck);
 
         for (var index = 0; index < orderedMods.Count; index++)
         {
@@ -107,11 +107,11 @@ public sealed class ModValidationService : IModValidationService
             var resolution = ResolveInstalledPathDetailed(mod, settings);
             var remoteState = remoteStates.TryGetValue(mod.WorkshopId, out var cachedRemoteState)
                 ? cachedRemoteState
-                : await _workshopProvider.GetStateAsync(mod.WorkshopId, cancellationToken, offlineMode: !useApiFreshness);
+                : await _workshopProvider.GetStateAsync(mod.WorkshopId, cancellationToken, forceFreshnessCheck: useApiFreshness && settings.EnableSteamWorkshopFreshnessCheck);
             var persistedState = await _modStateRepository.GetAsync(mod.WorkshopId, cancellationToken);
             var launchState = await _launchProfileService.GetLaunchStateAsync(
                 mod.WorkshopId,
-                isManaged: true,
+                defaultEnabled: true,
                 cancellationToken);
 
             var lastKnownInstallFolder = string.IsNullOrWhiteSpace(persistedState?.LastKnownInstallFolder)

@@ -795,7 +795,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
                 WorkshopId = workshopId,
                 Status = WorkshopItemStatus.Installed,
                 SubscriptionState = subscriptionState == SubscriptionState.Unknown ? SubscriptionState.Subscribed : subscriptionState,
-                InstallState = needsUpdate ? InstallState.UpdateAvailable : InstallState.Installed,
+                InstallState = needsUpdate ? InstallState.NeedsUpdate : InstallState.Installed,
                 InstalledFolder = installedFolder,
                 RemoteUpdatedAtUtc = remoteUpdatedAtUtc,
                 HasFreshnessMetadata = hasFreshness,
@@ -809,7 +809,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
         return new WorkshopItemStatusResult
         {
             WorkshopId = workshopId,
-            Status = hasWorkshopRoot ? WorkshopItemStatus.NotInstalled : WorkshopItemStatus.Unknown,
+            Status = hasWorkshopRoot ? WorkshopItemStatus.Missing : WorkshopItemStatus.Unknown,
             SubscriptionState = subscriptionState,
             InstallState = hasWorkshopRoot ? InstallState.NotInstalled : InstallState.Unknown,
             RemoteUpdatedAtUtc = remoteUpdatedAtUtc,

@@ -124,7 +124,7 @@ public sealed class ModItemViewModel : ViewModelBase
     public bool CanStartDownload => HasRealWorkshopId
         && !_isDownloadStartBlocked
         && (State is ModInstallState.Missing or ModInstallState.Outdated
-            || InstallState is InstallState.NotInstalled or InstallState.Invalid or InstallState.NeedsUpdate);
+            || InstallState is InstallState.NotInstalled or InstallState.NeedsUpdate);
     public bool CanStopDownload => HasRealWorkshopId && _canStopDownload;
     public string StatusLabel => State switch
     {
