@@ -26,8 +26,10 @@ public sealed class WorkshopDownloadProgress
         return stage?.Trim().ToLowerInvariant() switch
         {
             "completed" => WorkshopDownloadStage.Downloaded,
+            "downloaded" => WorkshopDownloadStage.Downloaded,
             "failed" => WorkshopDownloadStage.Failed,
             "manual" => WorkshopDownloadStage.OpenSteam,
+            "open steam" => WorkshopDownloadStage.OpenSteam,
             "unavailable" => WorkshopDownloadStage.Failed,
             "steam client" => WorkshopDownloadStage.SteamClient,
             "handed off" => WorkshopDownloadStage.SteamClient,
@@ -37,6 +39,7 @@ public sealed class WorkshopDownloadProgress
             "skipped" => WorkshopDownloadStage.Skipped,
             "validating" => WorkshopDownloadStage.Validating,
             "downloading" => WorkshopDownloadStage.Downloading,
+            "preparing" => WorkshopDownloadStage.Preparing,
             _ => WorkshopDownloadStage.Queued
         };
     }
@@ -48,8 +51,8 @@ public sealed class WorkshopDownloadProgress
     public WorkshopDownloadStage NormalizedStage => NormalizeStage(Stage);
 
     /// <summary>
-    /// The labels must stay accepted by NormalizeStage: "Open Steam" and "Steam Client" only
-    /// round-trip because of the "manual" and "steam client" cases.
+    /// The labels must stay accepted by NormalizeStage: "Open Steam", "Steam Client" and
+    /// "Downloaded" have cases of their own there, beside "manual" and "completed".
     /// </summary>
     public static string GetStageLabel(WorkshopDownloadStage stage) =>
         stage switch
@@ -61,6 +64,7 @@ public sealed class WorkshopDownloadProgress
             WorkshopDownloadStage.Skipped => "Skipped",
             WorkshopDownloadStage.Validating => "Validating",
             WorkshopDownloadStage.Downloading => "Downloading",
+            WorkshopDownloadStage.Preparing => "Preparing",
             _ => "Queued"
         };
 

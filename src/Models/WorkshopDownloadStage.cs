@@ -12,5 +12,6 @@ public enum WorkshopDownloadStage
     Failed = 4,
     OpenSteam = 5,
     SteamClient = 6,
-    Skipped = 7
+    Skipped = 7,
+    Preparing = 8
 }

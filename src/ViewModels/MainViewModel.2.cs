@@ -15,7 +15,6 @@ using System.Windows.Interop;
 using FenriTra.App.Infrastructure;
 using FenriTra.App.Models;
 using FenriTra.App.Services;
-using FenriTra.App.Utilities;
 using FenriTra.App.Views;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
@@ -523,7 +522,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
                     // CancellationToken.None is used, so a started query always runs to
                     // completion. The version checks only stop queries that have not started yet.
-                    await DiscoverServerQueryAsync(server, updateListInterfaceOnSuccess: false, preferCachedEndpoint: false, CancellationToken.None);
+                    await DiscoverServerQueryAsync(server, updateModDiscovery: false, markPending: false, CancellationToken.None);
                 }
                 finally
                 {
@@ -684,7 +683,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var cancellationToken = liveIndicatorOperationCancellationSource.Token;
         if (targetServer is not null)
         {
-            ShowServerValidationIndicator(targetServer, "Checking DayZ version...", 15d, isIndeterminate: true, true);
+            ShowServerValidationIndicator(targetServer, "Checking DayZ version...", 15d, indeterminate: true, true);
         }
 
         if (targetServer is null)
@@ -705,11 +704,11 @@ public sealed partial class MainViewModel : ViewModelBase
                     targetServer,
                     BuildServerModValidationProgressText(progress),
                     ResolveServerModValidationPercent(progress),
-                    isIndeterminate: !progress.State.HasValue,
+                    indeterminate: !progress.State.HasValue,
                     true);
             });
 
-            ShowServerValidationIndicator(targetServer, "Checking installed server mods...", 45d, isIndeterminate: true, true);
+            ShowServerValidationIndicator(targetServer, "Checking installed server mods...", 45d, indeterminate: true, true);
             await ValidateServerClientOnlyAsync(targetServer, cancellationToken, modProgress);
 
             // Outdated mods are downloaded only after the check above has set each mod's state.
@@ -902,7 +901,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var validationVersion = ++_selectedServerValidationVersion;
         await ValidateSelectedServerCoreAsync(
             queueMissingOrOutdated: false,
-            requestVersion: validationVersion,
+            expectedSelectionVersion: validationVersion,
             includeQueryDiscovery: true);
     }
 
@@ -922,7 +921,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             await ValidateSelectedServerCoreAsync(
                 queueMissingOrOutdated,
-                requestVersion: version,
+                expectedSelectionVersion: version,
                 includeQueryDiscovery: includeQueryDiscovery,
                 cancellationToken: cancellationToken);
         }

@@ -1,6 +1,5 @@
 using System.Windows;
 using Microsoft.Win32;
-using FenriTra.App.Commands;
 using FenriTra.App.Infrastructure;
 using FenriTra.App.Models;
 using FenriTra.App.Services;
@@ -115,9 +114,9 @@ public sealed partial class MainViewModel : ViewModelBase
             WorkshopId = mod.WorkshopId,
             FolderName = mod.FolderName,
             Name = mod.Name,
-            State = wasMissing ? ModInstallState.Missing : ModInstallState.OutOfDate,
+            State = wasMissing ? ModInstallState.Missing : ModInstallState.Outdated,
             SubscriptionState = previous?.SubscriptionState ?? SubscriptionState.Unknown,
-            InstallState = wasMissing ? InstallState.NotInstalled : InstallState.UpdateAvailable,
+            InstallState = wasMissing ? InstallState.NotInstalled : InstallState.NeedsUpdate,
             LaunchState = previous?.LaunchState ?? LaunchState.Enabled,
             ResolvedPath = previous?.ResolvedPath,
             Details = previous is null

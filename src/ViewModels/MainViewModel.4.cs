@@ -97,6 +97,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         _isPreparingForShutdown = true;
+        _pagePingTimer.Stop();
         if (_activeWorkshopDownloadBatchIds.Count > 0)
         {
             _loggingService.Info(
@@ -336,7 +337,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static void ApplyServerModStoppingStatus(ModItemViewModel mod)
     {
-        mod.SetTransientStatus("Stopping", StatusBrushWarning, "Stop requested. Waiting for Steam client response.", isInProgress: true);
+        mod.SetTransientStatus("Stopping", StatusBrushWarning, "Stop requested. Waiting for Steam client response.", blockStart: true);
     }
 
     private static void ApplyServerModInvalidIdStatus(ModItemViewModel mod, string details)
@@ -346,37 +347,37 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static void ApplyServerModNotSubscribedStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Not Subscribed", StatusBrushCaution, details, isInProgress: true);
+        mod.SetTransientStatus("Not Subscribed", StatusBrushCaution, details, blockStart: true);
     }
 
     private static void ApplyServerModPreparingStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Preparing...", StatusBrushWarning, details, isInProgress: true);
+        mod.SetTransientStatus("Preparing...", StatusBrushWarning, details, blockStart: true);
     }
 
     private static void ApplyServerModCleaningStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Cleaning...", StatusBrushWarning, details, isInProgress: true);
+        mod.SetTransientStatus("Cleaning...", StatusBrushWarning, details, blockStart: true);
     }
 
     private static void ApplyServerModDeletingStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Deleting...", StatusBrushError, details, isInProgress: true);
+        mod.SetTransientStatus("Deleting...", StatusBrushError, details, blockStart: true);
     }
 
     private static void ApplyServerModClientCheckStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Client check", StatusBrushWarning, details, isInProgress: true);
+        mod.SetTransientStatus("Client check", StatusBrushWarning, details, blockStart: true);
     }
 
     private static void ApplyServerModQueueingStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Queueing download...", StatusBrushInfo, details, isInProgress: true);
+        mod.SetTransientStatus("Queueing download...", StatusBrushInfo, details, blockStart: true);
     }
 
     private static void ApplyServerModQueuedProgressStatus(ModItemViewModel mod, string details)
     {
-        mod.SetDownloadProgress(null, "Queued", StatusBrushInfo, details, isInProgress: true, isProgressVisible: true, isProgressIndeterminate: true);
+        mod.SetDownloadProgress(null, "Queued", StatusBrushInfo, details, isIndeterminate: true, blockStart: true, canStop: true);
     }
 
     private static void ApplyServerModSkippedStatus(ModItemViewModel mod, string details)
@@ -426,37 +427,37 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static void ApplyServerModDownloadCompleteStatus(ModItemViewModel mod, string details)
     {
-        mod.SetDownloadProgress(100, "Downloaded", StatusBrushSuccess, details, isInProgress: false, isProgressVisible: true);
+        mod.SetDownloadProgress(100, "Downloaded", StatusBrushSuccess, details, blockStart: false, canStop: false);
     }
 
     private static void ApplyServerModOpenSteamStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Open Steam", StatusBrushCaution, details, isInProgress: true);
+        mod.SetTransientStatus("Open Steam", StatusBrushCaution, details, blockStart: true);
     }
 
     private static void ApplyServerModSteamClientStatus(ModItemViewModel mod, string details)
     {
-        mod.SetTransientStatus("Steam Client", StatusBrushInfo, details, isInProgress: true);
+        mod.SetTransientStatus("Steam Client", StatusBrushInfo, details, blockStart: true);
     }
 
     private static void ApplyLocalModPreparingStatus(LocalWorkshopModViewModel mod, string details)
     {
-        mod.SetOperationStatus("Preparing", StatusBrushWarning, details, isInProgress: true);
+        mod.SetOperationStatus("Preparing", StatusBrushWarning, details, keepBusy: true);
     }
 
     private static void ApplyLocalModDeletingProgress(LocalWorkshopModViewModel mod, string details, string brush = StatusBrushCaution)
     {
-        mod.SetOperationProgress(null, "Deleting", brush, details, isProgressIndeterminate: true, isInProgress: true);
+        mod.SetOperationProgress(null, "Deleting", brush, details, isIndeterminate: true, lockActions: true);
     }
 
     private static void ApplyLocalModQueuedProgress(LocalWorkshopModViewModel mod, string details)
     {
-        mod.SetOperationProgress(null, "Queued", StatusBrushInfo, details, isProgressIndeterminate: true, isInProgress: true);
+        mod.SetOperationProgress(null, "Queued", StatusBrushInfo, details, isIndeterminate: true, lockActions: true);
     }
 
     private static void ApplyLocalModRefreshingProgress(LocalWorkshopModViewModel mod, string details)
     {
-        mod.SetOperationProgress(null, "Refreshing", StatusBrushInfo, details, isProgressIndeterminate: true, isInProgress: true);
+        mod.SetOperationProgress(null, "Refreshing", StatusBrushInfo, details, isIndeterminate: true, lockActions: true);
     }
 
     private static void ApplyLocalModOpenSteamStatus(LocalWorkshopModViewModel mod, string details)
@@ -486,12 +487,12 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static void ApplyLocalModLocalOkStatus(LocalWorkshopModViewModel mod, string details)
     {
-        mod.SetOperationStatus("Local OK", StatusBrushInfo, details, isInProgress: true);
+        mod.SetOperationStatus("Local OK", StatusBrushInfo, details, keepBusy: true);
     }
 
     private static void ApplyLocalModAlreadyRemovedStatus(LocalWorkshopModViewModel mod, string details)
     {
-        mod.SetOperationStatus("Already removed", StatusBrushInfo, details, isInProgress: true);
+        mod.SetOperationStatus("Already removed", StatusBrushInfo, details, keepBusy: true);
     }
 
     private static void ApplyLocalModSkippedStatus(LocalWorkshopModViewModel mod, string details)
@@ -501,7 +502,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static void ApplyLocalModDownloadedStatus(LocalWorkshopModViewModel mod, string details)
     {
-        mod.SetOperationProgress(100, "Downloaded", StatusBrushSuccess, details, isProgressIndeterminate: false, isInProgress: true);
+        mod.SetOperationProgress(100, "Downloaded", StatusBrushSuccess, details, isIndeterminate: false, lockActions: true);
     }
 
     /// <summary>
@@ -569,8 +570,8 @@ public sealed partial class MainViewModel : ViewModelBase
             stageLabel,
             normalizedStage == WorkshopDownloadStage.Validating ? StatusBrushWarning : StatusBrushInfo,
             details,
-            isProgressIndeterminate: !percent.HasValue,
-            isInProgress: true);
+            isIndeterminate: !percent.HasValue,
+            lockActions: true);
     }
 
     /// <summary>

@@ -472,9 +472,9 @@ public sealed partial class MainViewModel : ViewModelBase
         _loggingService.Info("Manual mod update requested for '" + SelectedServer.Name + "'.");
 
         await ValidateSelectedServerCoreAsync(
-            downloadAutomaticallyIfNeeded: true,
+            queueMissingOrOutdated: true,
             expectedSelectionVersion: _selectedServerValidationVersion,
-            throwOnManifestFailure: true);
+            includeQueryDiscovery: true);
     }
 
     private async Task UpdateAllModsAsync()
@@ -495,7 +495,7 @@ public sealed partial class MainViewModel : ViewModelBase
             await EnsureServerRequiredModsLoadedAsync(server);
             // Servers whose query cannot return a mod list are skipped, so their mods are never
             // validated or queued here.
-            await DiscoverServerQueryAsync(server, forceRefresh: false, manualRefresh: true);
+            await DiscoverServerQueryAsync(server, updateModDiscovery: true);
 
             if (server.IsModListUnavailableFromQuery)
             {

@@ -102,9 +102,9 @@ public sealed partial class MainViewModel : ViewModelBase
             cancellationToken.ThrowIfCancellationRequested();
 
             await ValidateSelectedServerCoreAsync(
-                force: false,
-                requestedSelectionVersion: expectedSelectionVersion,
-                allowOutdatedRevalidation: false,
+                queueMissingOrOutdated: false,
+                expectedSelectionVersion: expectedSelectionVersion,
+                includeQueryDiscovery: false,
                 cancellationToken: cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -136,7 +136,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 server,
                 $"Refreshing installed mods ({attempt}/{MaxAttempts})...",
                 92,
-                showBusyIndeterminate: true);
+                indeterminate: true);
 
             // The delay gives Steam time to finish writing mod files between checks. Cancellation
             // during the wait surfaces as OperationCanceledException to the caller.
@@ -362,7 +362,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 StatusText = $"Started download for {automatedRefreshCount} mods on {server.Name}";
                 // Validation runs only when at least one download started, since nothing else
                 // changed on disk.
-                await ValidateSelectedServerCoreAsync(force: false, requestedSelectionVersion: _selectedServerValidationVersion, allowOutdatedRevalidation: true);
+                await ValidateSelectedServerCoreAsync(queueMissingOrOutdated: false, expectedSelectionVersion: _selectedServerValidationVersion, includeQueryDiscovery: true);
             }
             else if (openedSteamCount > 0)
             {
@@ -393,22 +393,22 @@ public sealed partial class MainViewModel : ViewModelBase
                 server.IsModsExpanded = true;
 
                 StatusText = "Loading mod list for repair on " + server.Name + "...";
-                ShowRepairIndicator(server, "Loading server mod list...", 5, showBusyIndeterminate: true);
+                ShowRepairIndicator(server, "Loading server mod list...", 5, indeterminate: true);
                 await EnsureServerRequiredModsLoadedAsync(server, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 if (server.Mods.Count == 0)
                 {
                     StatusText = "No server mods found for " + server.Name;
-                    ShowRepairIndicator(server, "No server mods found for repair.", 100, showBusyIndeterminate: false);
-                    // Indicator cleanup uses CancellationToken.None so the final message is still
-                    // shown and cleared after a cancellation.
-                    await ClearRepairIndicatorAfterDelayAsync(1800, cancellationToken: CancellationToken.None);
+                    ShowRepairIndicator(server, "No server mods found for repair.", 100, indeterminate: false);
+                    // Indicator cleanup takes no token, so the final message is still shown and
+                    // cleared after a cancellation.
+                    await ClearRepairIndicatorAfterDelayAsync(1800);
                     return;
                 }
 
                 StatusText = "Client-validating mods for repair on " + server.Name + "...";
-                ShowRepairIndicator(server, "Client-side repair check...", 12, showBusyIndeterminate: true);
+                ShowRepairIndicator(server, "Client-side repair check...", 12, indeterminate: true);
                 _loggingService.Info($"Bulk repair client-only validation requested for server '{server.Name}' with {server.Mods.Count} mods.");
 
                 foreach (var mod in server.Mods.OrderBy(mod => mod.LoadOrder))
@@ -431,13 +431,13 @@ public sealed partial class MainViewModel : ViewModelBase
 
                 var outdatedCount = server.Mods.Count(mod => !mod.Optional && mod.State == ModInstallState.Outdated);
                 var missingCount = server.Mods.Count(mod => !mod.Optional && mod.State == ModInstallState.Missing);
-                ShowRepairIndicator(server, $"Client-side check complete: {outdatedCount} updates, {missingCount} missing.", 35, showBusyIndeterminate: false);
+                ShowRepairIndicator(server, $"Client-side check complete: {outdatedCount} updates, {missingCount} missing.", 35, indeterminate: false);
 
                 if (modsNeedingRepair.Count == 0)
                 {
                     StatusText = "Client-side repair check found no missing or outdated mods for " + server.Name;
-                    ShowRepairIndicator(server, "No repair needed. Client-side check found all mods installed.", 100, showBusyIndeterminate: false);
-                    await ClearRepairIndicatorAfterDelayAsync(1800, cancellationToken: CancellationToken.None);
+                    ShowRepairIndicator(server, "No repair needed. Client-side check found all mods installed.", 100, indeterminate: false);
+                    await ClearRepairIndicatorAfterDelayAsync(1800);
                     _loggingService.Info($"Bulk repair skipped for server '{server.Name}': client-only validation found no missing or outdated mods.");
                     return;
                 }
@@ -445,7 +445,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 _loggingService.Info($"Bulk repair requested for server '{server.Name}' with {modsNeedingRepair.Count} pending mods.");
 
                 StatusText = "Checking repair requirements for " + server.Name + "...";
-                ShowRepairIndicator(server, $"Preparing repair for {modsNeedingRepair.Count} mods...", 45, showBusyIndeterminate: true);
+                ShowRepairIndicator(server, $"Preparing repair for {modsNeedingRepair.Count} mods...", 45, indeterminate: true);
 
                 var modsReadyToQueue = new List<ModItemViewModel>();
 
@@ -496,7 +496,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
                 var failedDownloadCount = 0;
                 _loggingService.ModDebug("REPAIR bulk queue-start server=" + server.Name + " ids=" + string.Join(",", modsReadyToQueue.Select(mod => mod.WorkshopId)));
-                ShowRepairIndicator(server, "Steam client is starting Workshop downloads...", 55, showBusyIndeterminate: true);
+                ShowRepairIndicator(server, "Steam client is starting Workshop downloads...", 55, indeterminate: true);
                 cancellationToken.ThrowIfCancellationRequested();
                 var queueResults = await QueueWorkshopDownloadsWithProgressAsync(modsReadyToQueue);
                 cancellationToken.ThrowIfCancellationRequested();
@@ -525,40 +525,40 @@ public sealed partial class MainViewModel : ViewModelBase
                     StatusText = openedSteamCount > 0
                         ? $"Steam download started for {automatedRefreshCount} mods on {server.Name}. Open Steam is still required for {openedSteamCount} mods."
                         : $"Steam download started for {automatedRefreshCount} mods on {server.Name}. Waiting for install...";
-                    ShowRepairIndicator(server, "Steam download started in the Steam client. The launcher will recheck shortly.", 100, showBusyIndeterminate: false);
+                    ShowRepairIndicator(server, "Steam download started in the Steam client. The launcher will recheck shortly.", 100, indeterminate: false);
                     _loggingService.Info($"Bulk repair queued {automatedRefreshCount} downloads for server '{server.Name}'. Delayed client-only validation refresh scheduled.");
                     // Steam installs asynchronously, so the recheck is scheduled 4000 ms later
                     // instead of validating now, which would still show the mods as missing.
                     ScheduleSelectedServerClientValidationRefreshAsync(server, "bulk-repair", 4000);
-                    await ClearRepairIndicatorAfterDelayAsync(3500, cancellationToken: CancellationToken.None);
+                    await ClearRepairIndicatorAfterDelayAsync(3500);
                 }
                 else if (openedSteamCount > 0)
                 {
                     StatusText = $"Automatic download is unavailable for {openedSteamCount} mods on {server.Name}. Use Open Steam for manual Workshop download.";
-                    ShowRepairIndicator(server, "Automatic repair is unavailable for some mods. Open Steam manually.", 100, showBusyIndeterminate: false);
-                    await ClearRepairIndicatorAfterDelayAsync(1800, cancellationToken: CancellationToken.None);
+                    ShowRepairIndicator(server, "Automatic repair is unavailable for some mods. Open Steam manually.", 100, indeterminate: false);
+                    await ClearRepairIndicatorAfterDelayAsync(1800);
                 }
                 else
                 {
                     if (failedDownloadCount > 0)
                     {
                         StatusText = $"Workshop download failed for {failedDownloadCount} mods on {server.Name}. Check the mod Workshop ID/API data.";
-                        ShowRepairIndicator(server, "Workshop download failed. Check Workshop ID/API data.", 100, showBusyIndeterminate: false);
+                        ShowRepairIndicator(server, "Workshop download failed. Check Workshop ID/API data.", 100, indeterminate: false);
                     }
                     else
                     {
                         StatusText = "Repair could not start downloads for " + server.Name;
-                        ShowRepairIndicator(server, "Repair could not start downloads.", 100, showBusyIndeterminate: false);
+                        ShowRepairIndicator(server, "Repair could not start downloads.", 100, indeterminate: false);
                     }
 
-                    await ClearRepairIndicatorAfterDelayAsync(1800, cancellationToken: CancellationToken.None);
+                    await ClearRepairIndicatorAfterDelayAsync(1800);
                 }
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 StatusText = "Repair canceled for " + server.Name;
-                ShowRepairIndicator(server, "Repair canceled.", 100, showBusyIndeterminate: false);
-                await ClearRepairIndicatorAfterDelayAsync(1800, cancellationToken: CancellationToken.None);
+                ShowRepairIndicator(server, "Repair canceled.", 100, indeterminate: false);
+                await ClearRepairIndicatorAfterDelayAsync(1800);
             }
             catch (Exception ex)
             {
@@ -571,8 +571,8 @@ public sealed partial class MainViewModel : ViewModelBase
 
                 _loggingService.Error($"Bulk repair failed for '{server.Name}'.", ex);
                 StatusText = "Repair failed for " + server.Name;
-                ShowRepairIndicator(server, "Repair failed.", 100, showBusyIndeterminate: false);
-                await ClearRepairIndicatorAfterDelayAsync(1800, cancellationToken: CancellationToken.None);
+                ShowRepairIndicator(server, "Repair failed.", 100, indeterminate: false);
+                await ClearRepairIndicatorAfterDelayAsync(1800);
             }
         }
         finally
@@ -658,7 +658,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 : $"Removed local cache for {deletedCount} mods on {server.Name}. Steam may restore subscribed mods later.";
 
             // Validation runs after deletion so the mod rows show the new missing state.
-            await ValidateSelectedServerCoreAsync(force: false, requestedSelectionVersion: _selectedServerValidationVersion, allowOutdatedRevalidation: true);
+            await ValidateSelectedServerCoreAsync(queueMissingOrOutdated: false, expectedSelectionVersion: _selectedServerValidationVersion, includeQueryDiscovery: true);
         }
         catch (Exception ex)
         {

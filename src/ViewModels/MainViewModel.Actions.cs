@@ -462,12 +462,12 @@ public sealed partial class MainViewModel
             }
 
             var key = NormalizeServerMergeKey(candidate.Model);
-            var basic = !string.IsNullOrWhiteSpace(candidate.Address) && candidate.Port.HasValue
-                ? candidate.Address.Trim().ToLowerInvariant()
+            var basic = !string.IsNullOrWhiteSpace(candidate.IpAddress) && candidate.Port > 0
+                ? candidate.IpAddress.Trim().ToLowerInvariant()
                 : string.Empty;
             if (!string.IsNullOrWhiteSpace(basic))
             {
-                key = $"addr:{basic}:{candidate.Port.Value}";
+                key = $"addr:{basic}:{candidate.Port}";
             }
 
             if (seenKeys.Add(key))

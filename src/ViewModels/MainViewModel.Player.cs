@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using FenriTra.App.Infrastructure;
-using FenriTra.App.Dialogs;
 using FenriTra.App.Models;
-using FenriTra.App.Platform;
 using FenriTra.App.Services;
 
 namespace FenriTra.App.ViewModels;
@@ -896,9 +894,9 @@ public sealed partial class MainViewModel
         try
         {
             await ValidateSelectedServerCoreAsync(
-                showTransientStatus: true,
+                queueMissingOrOutdated: false,
                 expectedSelectionVersion: selectionVersion,
-                force: true);
+                includeQueryDiscovery: true);
         }
         catch (Exception ex)
         {

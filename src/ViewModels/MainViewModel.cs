@@ -1,10 +1,14 @@
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using FenriTra.App.Infrastructure;
 using FenriTra.App.Models;
+using FenriTra.App.Services;
 using FenriTra.App.ViewModels;
 using WinForms = System.Windows.Forms;
 
@@ -12,6 +16,477 @@ namespace FenriTra.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
+    private const string View1pp = "1pp";
+    private const string View3pp = "3pp";
+    private const string InfoOverlayTabInfo = "info";
+    private const string InfoOverlayTabMods = "mods";
+    private const string InfoOverlayTabPromotion = "promotion";
+    private const string StatusBrushSuccess = "#62d689";
+    private const string StatusBrushError = "#ff7a7a";
+    private const string StatusBrushCaution = "#ffb14a";
+    private const string StatusBrushWarning = "#f0c96a";
+    private const string StatusBrushInfo = "#7ab8f5";
+    private const string ProfileAll = "All";
+    private const string ProfilePvp = "PvP";
+    private const string ProfilePve = "PvE";
+    private const string ProfilePvpPve = "PvP/PvE";
+    private const string ProfileOfficial = "Official";
+    private const int FixedServerPageSize = InternalSettings.MonitorApiPageSize;
+    private const string SteamInstallDayZUri = "steam://install/" + SteamAppManifestInspector.DayZAppId;
+
+    private readonly ILoggingService _loggingService;
+    private readonly IAppSettingsService _appSettingsService;
+    private readonly IServerCatalogService _serverCatalogService;
+    private readonly IServerManifestSyncService _serverManifestSyncService;
+    private readonly IServerQueryService _serverQueryService;
+    private readonly ISteamWorkshopService _steamWorkshopService;
+    private readonly IModValidationService _modValidationService;
+    private readonly ILauncherService _launcherService;
+    private readonly IContactService _contactService;
+    private readonly IFilePickerService _filePickerService;
+    private readonly DispatcherTimer _pagePingTimer;
+    private readonly string _modImageCacheDirectory;
+    private readonly string _modImageCachePath;
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private readonly object _refreshCancellationGate = new();
+    private readonly object _queuedRefreshGate = new();
+    private readonly object _selectedValidationCancellationGate = new();
+    private readonly object _liveIndicatorOperationCancellationGate = new();
+    private readonly object _serverModLoadTasksGate = new();
+    private readonly Dictionary<string, Task> _serverModLoadTasks = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _attemptedServerModLoadIds = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTimeOffset> _serverValidationCompletedAtUtcById = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, byte> _serverValidationInFlightIds = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// Defaults until InitializeAsync loads the file, so bindings that read settings never see
+    /// null.
+    /// </summary>
+    private AppSettings _settings = new();
+    private Dictionary<string, string> _modImageCache = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _activeWorkshopDownloadBatchIds = new(StringComparer.OrdinalIgnoreCase);
+    private CancellationTokenSource? _refreshCancellationSource;
+    private CancellationTokenSource? _selectedValidationCancellationSource;
+    private CancellationTokenSource? _liveIndicatorOperationCancellationSource;
+    private ServerViewModel? _selectedServer;
+    private ServerViewModel? _lastConnectedServerPreview;
+    private ServerViewModel? _startupDeferredSelectedServer;
+    private SettingsViewModel? _settingsEditor;
+    private string _serverSearchText = string.Empty;
+    private string _selectedStatusFilter = "All";
+    private string _selectedMapFilter = "All";
+    private string _selectedCountryFilter = "All";
+    private string _selectedModFilter = "All";
+    private string _selectedViewModeFilter = "All";
+    private string _selectedProfileFilter = ProfileAll;
+    private string _loadedProfileFilter = string.Empty;
+    private string _modSearchText = string.Empty;
+    private string _statusText = string.Empty;
+    private string _playerName = string.Empty;
+    private string _activePanel = "Home";
+    private string _activeInfoOverlayTab = InfoOverlayTabInfo;
+    private string _contactStatusMessage = string.Empty;
+    private string _liveDownloadIndicatorTitle = string.Empty;
+    private string _liveDownloadIndicatorDetails = string.Empty;
+    private double? _liveDownloadIndicatorPercent;
+    private string _dayZAppDataStorageText = "0 B";
+    private string _dayZFileStatusText = "DayZ file status is unknown.";
+    private string _dayZFileStatusDetails = string.Empty;
+    private string _dayZFileStatusKind = "unknown";
+    private long _totalServerItems;
+    private int _currentPage = 1;
+    private int _pageSize = FixedServerPageSize;
+    private int _pageButton1;
+    private int _pageButton2;
+    private int _pageButton3;
+    private int _pageButton4;
+    private int _pageButton5;
+    private int _serverListLoadingCount;
+    private int _refreshRequestVersion;
+    private int _modCountRefreshVersion;
+    private int _refreshEnrichmentVersion;
+    private int _visibleServerValidationVersion;
+    private int _pagePingRefreshVersion;
+    private int _nextPagePingServerIndex;
+    private int _selectedServerValidationVersion;
+    private int _liveDownloadIndicatorBatchVersion;
+    private bool _isServerListLoading;
+    private bool _hasQueuedRefreshRequest;
+    private bool _isQueuedRefreshWorkerRunning;
+    private bool _isPagePingRefreshInProgress;
+    /// <summary>
+    /// True until the start-up settle delay ends; a server selected before then is validated by
+    /// RunDeferredStartupFollowUpAsync instead of at once.
+    /// </summary>
+    private bool _deferStartupFollowUpWork = true;
+    private bool _startupApiModRefreshQueued;
+    private bool _suppressNextSelectedServerSelectionValidation;
+    private bool _suppressLiveDownloadIndicatorForCurrentBatch;
+    private bool _isLiveDownloadIndicatorVisible;
+    private bool _isLiveDownloadIndicatorIndeterminate;
+    private bool _isLiveDownloadIndicatorCancelable;
+    private bool _isPreparingForShutdown;
+    private bool _contactStatusIsError;
+    private bool _isContactSubmitting;
+    private bool _isLaunchInProgress;
+
+    public MainViewModel(
+        ILoggingService loggingService,
+        IAppSettingsService appSettingsService,
+        IServerCatalogService serverCatalogService,
+        IServerManifestSyncService serverManifestSyncService,
+        IServerQueryService serverQueryService,
+        ISteamWorkshopService steamWorkshopService,
+        IModValidationService modValidationService,
+        ILauncherService launcherService,
+        IContactService contactService,
+        IFilePickerService filePickerService)
+    {
+        _loggingService = loggingService;
+        _appSettingsService = appSettingsService;
+        _serverCatalogService = serverCatalogService;
+        _serverManifestSyncService = serverManifestSyncService;
+        _serverQueryService = serverQueryService;
+        _steamWorkshopService = steamWorkshopService;
+        _modValidationService = modValidationService;
+        _launcherService = launcherService;
+        _contactService = contactService;
+        _filePickerService = filePickerService;
+
+        var appDataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyviRio", "FenriTra");
+        _modImageCacheDirectory = Path.Combine(appDataRoot, "ModImages");
+        _modImageCachePath = Path.Combine(appDataRoot, "mod-image-cache.json");
+
+        MainActionCommand = new AsyncRelayCommand(ExecuteMainActionAsync, CanExecuteMainAction);
+        PlayCommand = new AsyncRelayCommand(PlayAsync);
+        ValidateModsCommand = new AsyncRelayCommand(ValidateSelectedServerAsync);
+        UpdateModsCommand = new AsyncRelayCommand(UpdateModsAsync);
+        UpdateAllModsCommand = new AsyncRelayCommand(UpdateAllModsAsync, () => Servers.Count > 0);
+        InfoCommand = new AsyncRelayCommand(OpenSelectedServerInfoAsync);
+        CloseOverlayCommand = new RelayCommand(CloseOverlay);
+        SearchCommand = new AsyncRelayCommand(SearchServersAsync);
+        ResetFiltersCommand = new AsyncRelayCommand(ResetServerFiltersAsync);
+        SettingsCommand = new AsyncRelayCommand(() => OpenSettingsAsync());
+        ModsCommand = new AsyncRelayCommand(OpenModsAsync);
+        ContactCommand = new AsyncRelayCommand(OpenContactAsync);
+        FirstPageCommand = new AsyncRelayCommand(GoToFirstPageAsync, () => HasPreviousPage);
+        PreviousPageCommand = new AsyncRelayCommand(GoToPreviousPageAsync, () => HasPreviousPage);
+        NextPageCommand = new AsyncRelayCommand(GoToNextPageAsync, () => HasNextPage);
+        LastPageCommand = new AsyncRelayCommand(GoToLastPageAsync, () => HasNextPage);
+        PageButton1Command = new AsyncRelayCommand(GoToPageButton1Async, () => CanGoToPage(PageButton1));
+        PageButton2Command = new AsyncRelayCommand(GoToPageButton2Async, () => CanGoToPage(PageButton2));
+        PageButton3Command = new AsyncRelayCommand(GoToPageButton3Async, () => CanGoToPage(PageButton3));
+        PageButton4Command = new AsyncRelayCommand(GoToPageButton4Async, () => CanGoToPage(PageButton4));
+        PageButton5Command = new AsyncRelayCommand(GoToPageButton5Async, () => CanGoToPage(PageButton5));
+
+        _pagePingTimer = new DispatcherTimer { Interval = PagePingRefreshInterval };
+        _pagePingTimer.Tick += OnPagePingTimerTick;
+    }
+
+    public ObservableCollection<ServerViewModel> Servers { get; } = new();
+
+    public ObservableCollection<LocalWorkshopModViewModel> LocalMods { get; } = new();
+
+    public ObservableCollection<string> ServerStatusFilterOptions { get; } = new() { "All" };
+
+    public ObservableCollection<string> ServerMapFilterOptions { get; } = new() { "All" };
+
+    public ObservableCollection<string> ServerCountryFilterOptions { get; } = new() { "All" };
+
+    public ObservableCollection<string> ServerModFilterOptions { get; } = new() { "All" };
+
+    public AsyncRelayCommand MainActionCommand { get; }
+
+    public AsyncRelayCommand PlayCommand { get; }
+
+    public AsyncRelayCommand ValidateModsCommand { get; }
+
+    public AsyncRelayCommand UpdateModsCommand { get; }
+
+    public AsyncRelayCommand UpdateAllModsCommand { get; }
+
+    public AsyncRelayCommand InfoCommand { get; }
+
+    public RelayCommand CloseOverlayCommand { get; }
+
+    public AsyncRelayCommand SearchCommand { get; }
+
+    public AsyncRelayCommand ResetFiltersCommand { get; }
+
+    public AsyncRelayCommand SettingsCommand { get; }
+
+    public AsyncRelayCommand ModsCommand { get; }
+
+    public AsyncRelayCommand ContactCommand { get; }
+
+    public AsyncRelayCommand FirstPageCommand { get; }
+
+    public AsyncRelayCommand PreviousPageCommand { get; }
+
+    public AsyncRelayCommand NextPageCommand { get; }
+
+    public AsyncRelayCommand LastPageCommand { get; }
+
+    public AsyncRelayCommand PageButton1Command { get; }
+
+    public AsyncRelayCommand PageButton2Command { get; }
+
+    public AsyncRelayCommand PageButton3Command { get; }
+
+    public AsyncRelayCommand PageButton4Command { get; }
+
+    public AsyncRelayCommand PageButton5Command { get; }
+
+    /// <summary>
+    /// A new server is validated at once, unless the launch path asked to skip that one selection,
+    /// or start-up is still settling, in which case RunDeferredStartupFollowUpAsync validates it.
+    /// </summary>
+    public ServerViewModel? SelectedServer
+    {
+        get => _selectedServer;
+        set
+        {
+            if (!SetProperty(ref _selectedServer, value))
+            {
+                return;
+            }
+
+            RaisePropertyChanged(nameof(SelectedServerStatusLine));
+            RaisePropertyChanged(nameof(MainActionButtonText));
+            RaisePropertyChanged(nameof(ReadySummary));
+            RefreshCommandStates();
+            if (value is null)
+            {
+                return;
+            }
+
+            if (_suppressNextSelectedServerSelectionValidation)
+            {
+                _suppressNextSelectedServerSelectionValidation = false;
+                return;
+            }
+
+            if (_deferStartupFollowUpWork)
+            {
+                _startupDeferredSelectedServer = value;
+                return;
+            }
+
+            QueueSelectedServerSelectionValidation();
+        }
+    }
+
+    public string ServerSearchText
+    {
+        get => _serverSearchText;
+        set
+        {
+            if (SetProperty(ref _serverSearchText, value ?? string.Empty))
+            {
+                RaisePropertyChanged(nameof(FilteredServers));
+            }
+        }
+    }
+
+    public string SelectedStatusFilter
+    {
+        get => _selectedStatusFilter;
+        set => SetProperty(ref _selectedStatusFilter, value);
+    }
+
+    public string SelectedMapFilter
+    {
+        get => _selectedMapFilter;
+        set => SetProperty(ref _selectedMapFilter, value);
+    }
+
+    public string SelectedCountryFilter
+    {
+        get => _selectedCountryFilter;
+        set => SetProperty(ref _selectedCountryFilter, value);
+    }
+
+    public string SelectedModFilter
+    {
+        get => _selectedModFilter;
+        set => SetProperty(ref _selectedModFilter, value);
+    }
+
+    public string SelectedViewModeFilter
+    {
+        get => _selectedViewModeFilter;
+        set => SetProperty(ref _selectedViewModeFilter, value);
+    }
+
+    public string SelectedProfileFilter
+    {
+        get => _selectedProfileFilter;
+        set => SetProperty(ref _selectedProfileFilter, value);
+    }
+
+    public bool IsServerListLoading
+    {
+        get => _isServerListLoading;
+        private set => SetProperty(ref _isServerListLoading, value);
+    }
+
+    public int CurrentPage => _currentPage;
+
+    /// <summary>
+    /// The ceiling of total over page size: 45 servers at 20 a page give 3 pages.
+    /// </summary>
+    public int TotalPages => (int)((_totalServerItems + _pageSize - 1) / _pageSize);
+
+    public long TotalServerItems => _totalServerItems;
+
+    public bool HasPreviousPage => CurrentPage > 1;
+
+    public bool HasNextPage => CurrentPage < TotalPages;
+
+    public string PageSummary => $"Page {CurrentPage} of {Math.Max(1, TotalPages)} ({TotalServerItems} servers)";
+
+    public int PageButton1 => _pageButton1;
+
+    public int PageButton2 => _pageButton2;
+
+    public int PageButton3 => _pageButton3;
+
+    public int PageButton4 => _pageButton4;
+
+    public int PageButton5 => _pageButton5;
+
+    public bool IsPageButton1Visible => PageButton1 > 0;
+
+    public bool IsPageButton2Visible => PageButton2 > 0;
+
+    public string ReadySummary => SelectedServer?.ValidationSummary ?? "No server selected";
+
+    public ServerViewModel? LastConnectedServerPreview
+    {
+        get => _lastConnectedServerPreview;
+        private set
+        {
+            if (SetProperty(ref _lastConnectedServerPreview, value))
+            {
+                RaisePropertyChanged(nameof(LastConnectedServerSnapshot));
+            }
+        }
+    }
+
+    public string StatusText
+    {
+        get => _statusText;
+        private set => SetProperty(ref _statusText, value);
+    }
+
+    public bool IsLiveDownloadIndicatorVisible
+    {
+        get => _isLiveDownloadIndicatorVisible;
+        private set => SetProperty(ref _isLiveDownloadIndicatorVisible, value);
+    }
+
+    public bool IsLiveDownloadIndicatorIndeterminate
+    {
+        get => _isLiveDownloadIndicatorIndeterminate;
+        private set => SetProperty(ref _isLiveDownloadIndicatorIndeterminate, value);
+    }
+
+    public bool IsLiveDownloadIndicatorCancelable
+    {
+        get => _isLiveDownloadIndicatorCancelable;
+        private set => SetProperty(ref _isLiveDownloadIndicatorCancelable, value);
+    }
+
+    public string LiveDownloadIndicatorTitle
+    {
+        get => _liveDownloadIndicatorTitle;
+        private set => SetProperty(ref _liveDownloadIndicatorTitle, value);
+    }
+
+    public string LiveDownloadIndicatorDetails
+    {
+        get => _liveDownloadIndicatorDetails;
+        private set => SetProperty(ref _liveDownloadIndicatorDetails, value);
+    }
+
+    public double? LiveDownloadIndicatorPercent
+    {
+        get => _liveDownloadIndicatorPercent;
+        private set => SetProperty(ref _liveDownloadIndicatorPercent, value);
+    }
+
+    public bool IsOverlayOpen => !string.Equals(_activePanel, "Home", StringComparison.Ordinal);
+
+    public bool IsSettingsOpen => string.Equals(_activePanel, "Settings", StringComparison.Ordinal);
+
+    public bool IsModsOpen => string.Equals(_activePanel, "Mods", StringComparison.Ordinal);
+
+    public bool IsInfoOpen => string.Equals(_activePanel, "Info", StringComparison.Ordinal);
+
+    public bool IsContactOpen => string.Equals(_activePanel, "Contact", StringComparison.Ordinal);
+
+    public string OverlayTitle => _activePanel switch
+    {
+        "Info" => "Server Info",
+        "Mods" => "Local Mods",
+        "Contact" => "Contact",
+        "Settings" => "Settings",
+        _ => string.Empty
+    };
+
+    public string ActiveInfoOverlayTab => _activeInfoOverlayTab;
+
+    public SettingsViewModel? SettingsEditor
+    {
+        get => _settingsEditor;
+        private set
+        {
+            if (SetProperty(ref _settingsEditor, value))
+            {
+                RaisePropertyChanged(nameof(UiScalePercent));
+            }
+        }
+    }
+
+    public string ContactStatusMessage => _contactStatusMessage;
+
+    public bool ContactStatusIsError => _contactStatusIsError;
+
+    public bool IsContactSubmitting => _isContactSubmitting;
+
+    /// <summary>
+    /// Each change is stored as the in-game name and saved at once.
+    /// </summary>
+    public string PlayerName
+    {
+        get => _playerName;
+        set
+        {
+            if (!SetProperty(ref _playerName, value))
+            {
+                return;
+            }
+
+            _settings.IngameName = value;
+            _ = SavePlayerNameAsync();
+        }
+    }
+
+    public string ModSearchText
+    {
+        get => _modSearchText;
+        set
+        {
+            if (SetProperty(ref _modSearchText, value))
+            {
+                RaisePropertyChanged(nameof(FilteredLocalMods));
+            }
+        }
+    }
+
+    private IEnumerable<ServerViewModel> PagedServers => FilteredServers;
+
+    private IEnumerable<ServerViewModel> FavoriteServers => Servers.Where(server => server.IsFavorite);
+
     public bool IsPageButton3Visible => PageButton3 > 0;
 
     public bool IsPageButton4Visible => PageButton4 > 0;
@@ -360,7 +835,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 var syncedDetails = await _serverManifestSyncService.SyncAsync([details], cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 var resolvedDetails = syncedDetails.FirstOrDefault() ?? details;
-                var snapshot = CreateServerSnapshot(resolvedDetails, isFavorite: true);
+                var snapshot = CreateServerSnapshot(resolvedDetails, isCachedFavoriteSnapshot: true);
                 // Guards against the same favourite appearing twice in the settings list.
                 if (snapshot is not null && snapshots.All(existing => !ServerMatches(existing, snapshot)))
                 {
@@ -403,10 +878,10 @@ public sealed partial class MainViewModel : ViewModelBase
     private async Task LoadServerFacetsAsync()
     {
         var facets = await _serverCatalogService.GetFacetsAsync();
-        ReplaceOptions(ServerStatusFilterOptions, facets.Statuses, includeAllOption: false);
-        ReplaceOptions(ServerMapFilterOptions, facets.Maps, includeAllOption: false);
-        ReplaceOptions(ServerCountryFilterOptions, facets.Countries, includeAllOption: false);
-        ReplaceOptions(ServerModFilterOptions, facets.Mods, includeAllOption: false);
+        ReplaceOptions(ServerStatusFilterOptions, facets.Statuses);
+        ReplaceOptions(ServerMapFilterOptions, facets.Maps);
+        ReplaceOptions(ServerCountryFilterOptions, facets.Countries);
+        ReplaceOptions(ServerModFilterOptions, facets.Mods);
 
         // Once the option lists are replaced, any selection that no longer exists falls back to
         // "All".
@@ -721,5 +1196,36 @@ public sealed partial class MainViewModel : ViewModelBase
         _pageButton3 = buttons[2];
         _pageButton4 = buttons[3];
         _pageButton5 = buttons[4];
+    }
+
+    private static void AddPingTargetServer(ServerViewModel? server, List<ServerViewModel> targets, HashSet<string> seenIds)
+    {
+        if (server is null || string.IsNullOrWhiteSpace(server.Id) || !seenIds.Add(server.Id))
+        {
+            return;
+        }
+
+        targets.Add(server);
+    }
+
+    /// <summary>
+    /// The key used when a server has no endpoint: its trimmed id, prefixed so it cannot collide
+    /// with an "addr:" key.
+    /// </summary>
+    private static string NormalizeServerMergeKey(LauncherServer server) => "id:" + (server.Id?.Trim() ?? string.Empty);
+
+    /// <summary>
+    /// Leaves StatusText to the repair flow, which sets its own wording before each step.
+    /// </summary>
+    private void ShowRepairIndicatorCore(ServerViewModel server, string details, double percent, bool indeterminate)
+    {
+        LiveDownloadIndicatorTitle = $"Repairing {server.Name}";
+        LiveDownloadIndicatorDetails = details;
+        LiveDownloadIndicatorPercent = Math.Clamp(percent, 0, 100);
+        IsLiveDownloadIndicatorIndeterminate = indeterminate;
+        IsLiveDownloadIndicatorCancelable = true;
+        IsLiveDownloadIndicatorVisible = true;
+        _loggingService.ModDebug(
+            $"LIVEIND repair-show server={server.Name} percent={Math.Clamp(percent, 0d, 100d):0.#} indeterminate={indeterminate} details={details}");
     }
 }

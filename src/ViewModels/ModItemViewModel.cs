@@ -101,6 +101,7 @@ public sealed class ModItemViewModel : ViewModelBase
             if (SetProperty(ref _state, value))
             {
                 RaisePropertyChanged(nameof(StatusLabel));
+                RaisePropertyChanged(nameof(EffectiveStatusLabel));
                 RaisePropertyChanged(nameof(StatusBrush));
                 RaisePropertyChanged(nameof(CanStartDownload));
                 RaisePropertyChanged(nameof(CanStopDownload));
@@ -200,6 +201,7 @@ public sealed class ModItemViewModel : ViewModelBase
         // The State setter already raises this when the state changes. Raising it again covers a
         // subscription-only change, which alters the "Missing" wording.
         RaisePropertyChanged(nameof(StatusLabel));
+        RaisePropertyChanged(nameof(EffectiveStatusLabel));
         RaisePropertyChanged(nameof(CanStartDownload));
         RaisePropertyChanged(nameof(CanStopDownload));
         ReinstallCommand.RaiseCanExecuteChanged();
