@@ -1,0 +1,93 @@
+using System.Globalization;
+using System.Windows;
+using FenriTra.App.Services;
+using FenriTra.App.ViewModels;
+using FenriTra.App.Views;
+
+namespace FenriTra.App;
+
+/// <summary>
+/// The composition root: creates the services, the main view model and the window, starts the
+/// view model once the window has loaded, and hands a launch asked for on the command line to it.
+/// </summary>
+public partial class App : Application
+{
+    private MainViewModel? _mainViewModel;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        var monitorApiUrl = Environment.GetEnvironmentVariable("FENRITRA_MONITOR_API_URL");
+        var apiBaseUrl = string.IsNullOrWhiteSpace(monitorApiUrl) ? InternalSettings.MonitorApiBaseUrl : monitorApiUrl.Trim();
+
+        var loggingService = new LoggingService();
+        var appSettingsService = new AppSettingsService();
+        var launcherAuthService = new LauncherAuthService(loggingService);
+        var serverCatalogService = new ServerCatalogService(apiBaseUrl, launcherAuthService, loggingService);
+        var contactService = new ContactService(apiBaseUrl, loggingService);
+        var steamWorkshopService = new SteamWorkshopService(loggingService, appSettingsService);
+        var modStateRepository = new ModStateRepository();
+        var launchProfileService = new LaunchProfileService(modStateRepository);
+        var workshopProvider = new LimitedWorkshopProvider(steamWorkshopService);
+        var modValidationService = new ModValidationService(loggingService, workshopProvider, modStateRepository, launchProfileService);
+
+        _mainViewModel = new MainViewModel(
+            loggingService,
+            appSettingsService,
+            serverCatalogService,
+            new ServerManifestSyncService(loggingService),
+            new ServerQueryService(loggingService),
+            steamWorkshopService,
+            modValidationService,
+            new DayZLauncherService(loggingService),
+            contactService,
+            new FilePickerService());
+
+        var window = new MainWindow(_mainViewModel, loggingService.Entries);
+        window.Loaded += async (_, _) => await StartAsync(_mainViewModel, e.Args);
+        MainWindow = window;
+        window.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _mainViewModel?.PrepareForShutdown();
+        base.OnExit(e);
+    }
+
+    private static async Task StartAsync(MainViewModel viewModel, string[] args)
+    {
+        await viewModel.InitializeAsync();
+        if (viewModel.RequiresDayZSetupPrompt())
+        {
+            viewModel.SettingsCommand.Execute(null);
+        }
+
+        // A launch asked for from the website: "--server <id>" and/or "--connect <ip>:<port>".
+        string? serverId = null;
+        string? ipAddress = null;
+        int? port = null;
+        for (var index = 0; index < args.Length - 1; index++)
+        {
+            if (string.Equals(args[index], "--server", StringComparison.OrdinalIgnoreCase))
+            {
+                serverId = args[index + 1];
+            }
+            else if (string.Equals(args[index], "--connect", StringComparison.OrdinalIgnoreCase))
+            {
+                var endpoint = args[index + 1];
+                var separator = endpoint.LastIndexOf(':');
+                ipAddress = separator > 0 ? endpoint[..separator] : endpoint;
+                port = separator > 0 && int.TryParse(endpoint[(separator + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPort)
+                    ? parsedPort
+                    : null;
+            }
+        }
+
+        if (serverId is not null || ipAddress is not null)
+        {
+            await viewModel.PlayExternalServerAsync(serverId, ipAddress, port);
+        }
+    }
+}
