@@ -16,8 +16,8 @@ namespace FenriTra.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
-    private const string View1pp = "1pp";
-    private const string View3pp = "3pp";
+    public const string View1pp = "1pp";
+    public const string View3pp = "3pp";
     private const string InfoOverlayTabInfo = "info";
     private const string InfoOverlayTabMods = "mods";
     private const string InfoOverlayTabPromotion = "promotion";
@@ -26,11 +26,11 @@ public sealed partial class MainViewModel : ViewModelBase
     private const string StatusBrushCaution = "#ffb14a";
     private const string StatusBrushWarning = "#f0c96a";
     private const string StatusBrushInfo = "#7ab8f5";
-    private const string ProfileAll = "All";
-    private const string ProfilePvp = "PvP";
-    private const string ProfilePve = "PvE";
-    private const string ProfilePvpPve = "PvP/PvE";
-    private const string ProfileOfficial = "Official";
+    public const string ProfileAll = "All";
+    public const string ProfilePvp = "PvP";
+    public const string ProfilePve = "PvE";
+    public const string ProfilePvpPve = "PvP/PvE";
+    public const string ProfileOfficial = "Official";
     private const int FixedServerPageSize = InternalSettings.MonitorApiPageSize;
     private const string SteamInstallDayZUri = "steam://install/" + SteamAppManifestInspector.DayZAppId;
 
