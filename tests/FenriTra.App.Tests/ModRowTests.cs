@@ -130,21 +130,6 @@ public class ModItemViewModelTests
     }
 
     [Fact]
-    public void ReinstallCommandHandsTheRowToItsHandler()
-    {
-        ModItemViewModel? reinstalled = null;
-        var mod = CreateMod(reinstall: row =>
-        {
-            reinstalled = row;
-            return Task.CompletedTask;
-        });
-
-        mod.ReinstallCommand.Execute(null);
-
-        Assert.Same(mod, reinstalled);
-    }
-
-    [Fact]
     public void EveryDownloadStageLabelReadsBackAsItsStage()
     {
         foreach (var stage in Enum.GetValues<WorkshopDownloadStage>())

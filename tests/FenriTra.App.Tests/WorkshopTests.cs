@@ -134,7 +134,7 @@ public class WorkshopTests
         Assert.False(await service.QueueWorkshopDownload("2001", progress));
         var unsubscribed = await service.UnsubscribeWorkshopItem("2001");
 
-        Assert.Equal("Open Steam", progress.Reports[^1].Stage);
+        Assert.Equal(WorkshopDownloadStage.OpenSteam, progress.Reports[^1].NormalizedStage);
         Assert.False(unsubscribed.Success);
         Assert.Contains("Start Steam", unsubscribed.Message);
     }
