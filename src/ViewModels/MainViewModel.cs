@@ -731,6 +731,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // matching on the client.
         _loadedProfileFilter = query?.NameProfile?.Trim() ?? string.Empty;
         ReplaceLoadedServers(loadedServers);
+        RaisePropertyChanged(nameof(FilteredServers));
 
         // Server paging values are clamped so page and page size are at least 1 and the total
         // never drops below 0.
@@ -755,7 +756,6 @@ public sealed partial class MainViewModel : ViewModelBase
             : term.Length > 0
                 ? $"Loaded {loadedServers.Count} servers for \"{term}\""
                 : $"Loaded {loadedServers.Count} servers";
-        RaisePropertyChanged(nameof(FilteredServers));
         UpdateAllModsCommand.RaiseCanExecuteChanged();
     }
 
