@@ -44,8 +44,8 @@ public partial class App : Application
             contactService,
             new FilePickerService());
 
-        var window = new MainWindow(_mainViewModel, loggingService.Entries);
-        window.Loaded += async (_, _) => await StartAsync(_mainViewModel, e.Args);
+        var window = new MainWindow(_mainViewModel, loggingService);
+        window.Loaded += async (_, _) => await StartAsync(_mainViewModel, loggingService, e.Args);
         MainWindow = window;
         window.Show();
     }
@@ -56,7 +56,7 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private static async Task StartAsync(MainViewModel viewModel, string[] args)
+    private static async Task StartAsync(MainViewModel viewModel, ILoggingService loggingService, string[] args)
     {
         await viewModel.InitializeAsync();
         if (viewModel.RequiresDayZSetupPrompt())
@@ -87,7 +87,17 @@ public partial class App : Application
 
         if (serverId is not null || ipAddress is not null)
         {
-            await viewModel.PlayExternalServerAsync(serverId, ipAddress, port);
+            // This runs in the window's async void Loaded handler: a monitor API failure is logged
+            // and shown, and the program stays up.
+            try
+            {
+                await viewModel.PlayExternalServerAsync(serverId, ipAddress, port);
+            }
+            catch (Exception exception)
+            {
+                loggingService.Error("Website launch failed.", exception);
+                viewModel.StatusText = "Website launch failed";
+            }
         }
     }
 }

@@ -575,6 +575,14 @@ public sealed partial class MainViewModel
         editor.AttachFilePicker(_filePickerService);
         editor.NoticeMessage = noticeMessage ?? string.Empty;
         editor.CloseRequested += OnSettingsCloseRequested;
+        // The window follows the slider while the panel is open.
+        editor.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(SettingsViewModel.UiScalePercent))
+            {
+                RaisePropertyChanged(nameof(UiScalePercent));
+            }
+        };
         SettingsEditor = editor;
         _activePanel = "Settings";
         RaiseOverlayStateChanged();
@@ -869,6 +877,7 @@ public sealed partial class MainViewModel
         _playerName = _settings.IngameName;
         SetLastConnectedServerPreview(null);
         RaisePropertyChanged(nameof(PlayerName));
+        RaisePropertyChanged(nameof(UiScalePercent));
     }
 
     private async Task ApplySettingsToRuntimeStateAsync()

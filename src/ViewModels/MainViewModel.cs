@@ -375,7 +375,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public string StatusText
     {
         get => _statusText;
-        private set => SetProperty(ref _statusText, value);
+        internal set => SetProperty(ref _statusText, value);
     }
 
     public bool IsLiveDownloadIndicatorVisible

@@ -235,7 +235,13 @@ namespace FenriTra.App.ViewModels
         public bool IsLocked
         {
             get => _isLocked;
-            private set => SetProperty(ref _isLocked, value);
+            private set
+            {
+                if (SetProperty(ref _isLocked, value))
+                {
+                    RaisePropertyChanged(nameof(LockStateText));
+                }
+            }
         }
         public bool IsExpanded
         {
@@ -533,6 +539,8 @@ namespace FenriTra.App.ViewModels
             RaisePropertyChanged(nameof(IsModListUnavailableFromQuery));
             RaisePropertyChanged(nameof(ModsHeaderText));
             RaisePropertyChanged(nameof(SubscribeButtonText));
+            RaisePropertyChanged(nameof(UnresolvedReportedModsCount));
+            RaisePropertyChanged(nameof(HasUnresolvedReportedMods));
             ModCountText = BuildModCountText();
             SubscribeModsCommand.RaiseCanExecuteChanged();
             RepairModsCommand.RaiseCanExecuteChanged();

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Windows;
-using FenriTra.App.Models;
+using FenriTra.App.Services;
 using FenriTra.App.ViewModels;
 
 namespace FenriTra.App.Views;
@@ -12,13 +12,15 @@ namespace FenriTra.App.Views;
 public partial class MainWindow : Window
 {
     private readonly MainViewModel _viewModel;
+    private readonly ILoggingService _loggingService;
 
-    public MainWindow(MainViewModel viewModel, IEnumerable<LogEntry> logEntries)
+    public MainWindow(MainViewModel viewModel, ILoggingService loggingService)
     {
         InitializeComponent();
         _viewModel = viewModel;
+        _loggingService = loggingService;
         DataContext = viewModel;
-        LogList.ItemsSource = logEntries;
+        LogList.ItemsSource = loggingService.Entries;
     }
 
     /// <summary>
@@ -66,7 +68,15 @@ public partial class MainWindow : Window
 
     private async void OnPlayLastConnectedClick(object sender, RoutedEventArgs e)
     {
-        await _viewModel.PlayExternalServerAsync(_viewModel.LastConnectedServerId);
+        try
+        {
+            await _viewModel.PlayExternalServerAsync(_viewModel.LastConnectedServerId);
+        }
+        catch (Exception exception)
+        {
+            _loggingService.Error("Play last connected server failed.", exception);
+            _viewModel.StatusText = "Play last connected server failed";
+        }
     }
 
     private async void OnGoToPageClick(object sender, RoutedEventArgs e)

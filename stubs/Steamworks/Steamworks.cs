@@ -1,7 +1,8 @@
 // Stand-in for the Steam client library (the Steamworks API that SteamWorkshopService calls).
 // The Steam client can't be had on these machines, so this plays it on a folder of this machine:
-// FENRITRA_STEAM_STANDIN_DIR names it, workshop/<id>/ holds the items it can serve, downloads land
-// in steamapps/workshop/content/221100/<id>/, and subscribed/<id> marks a subscribed item.
+// FENRITRA_STEAM_STANDIN_DIR names it, workshop/<id>/ holds the items it can serve, downloads are
+// copied into steamapps/workshop/downloads/<id>/ and moved into steamapps/workshop/content/221100/<id>/
+// once complete, and subscribed/<id> marks a subscribed item.
 // Only the members that SteamWorkshopService uses are here.
 using Steamworks.Data;
 
@@ -83,6 +84,8 @@ namespace Steamworks.Ugc
         public string SubscriptionMarker => Path.Combine(Root, "subscribed", Id.ToString());
 
         public string Destination => Path.Combine(Root, "steamapps", "workshop", "content", SteamClient.AppId.ToString(), Id.ToString());
+
+        public string Staging => Path.Combine(Root, "steamapps", "workshop", "downloads", Id.ToString());
     }
 
     public readonly struct Item
@@ -111,8 +114,9 @@ namespace Steamworks.Ugc
         }
 
         /// <summary>
-        /// Copies the item's files into the Workshop content folder, reporting the fraction copied.
-        /// An exception from the progress callback ends the download.
+        /// Copies the item's files into the downloads folder, reporting the fraction copied, and
+        /// replaces the item's content folder with it after the last byte. An exception from the
+        /// progress callback ends the download and leaves the content folder as it was.
         /// </summary>
         public async Task<bool> DownloadAsync(Action<float>? progress = null, int millisecondsUpdateDelay = 60, CancellationToken ct = default)
         {
@@ -123,7 +127,7 @@ namespace Steamworks.Ugc
             byte[] buffer = new byte[81920];
             foreach (string file in files)
             {
-                string target = Path.Combine(_state.Destination, Path.GetRelativePath(_state.Source, file));
+                string target = Path.Combine(_state.Staging, Path.GetRelativePath(_state.Source, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 await using FileStream input = File.OpenRead(file);
                 await using FileStream output = File.Create(target);
@@ -137,6 +141,13 @@ namespace Steamworks.Ugc
             }
 
             progress?.Invoke(1f);
+            if (Directory.Exists(_state.Destination))
+            {
+                Directory.Delete(_state.Destination, true);
+            }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(_state.Destination)!);
+            Directory.Move(_state.Staging, _state.Destination);
             return true;
         }
     }

@@ -164,6 +164,7 @@ public class WorkshopTests
         Assert.Equal("Steam could not find this workshop item.", unknown.Reports[^1].Message);
         Assert.Equal(WorkshopDownloadStage.Skipped, canceled.Reports[^1].NormalizedStage);
         Assert.Equal("Download canceled by user.", canceled.Reports[^1].Message);
+        Assert.False(Directory.Exists(Path.Combine(root, "steamapps", "workshop", "content", "221100", "2002")));
     }
 
     [Fact]
