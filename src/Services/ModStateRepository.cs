@@ -33,6 +33,8 @@ public sealed class ModStateRepository : IModStateRepository
 
     private static readonly string StateFilePath = Path.Combine(AppDataDataRoot, "mod-state.json");
 
+    private static readonly string TemporaryStateFilePath = StateFilePath + ".tmp";
+
     /// <summary>
     /// One permit serializes every read and write of the shared state file within this instance.
     /// </summary>
@@ -71,16 +73,20 @@ public sealed class ModStateRepository : IModStateRepository
 
             Directory.CreateDirectory(AppDataDataRoot);
 
-            // File.Create truncates an existing file; a failure during serialization can leave it
-            // partial, which the next load quarantines.
-            await using var stream = File.Create(StateFilePath);
-            await JsonSerializer.SerializeAsync(
-                stream,
-                states.Values
-                    .OrderBy(item => item.WorkshopId)
-                    .ToList(),
-                JsonOptions,
-                cancellationToken);
+            // The states are written to a temporary file that replaces the state file only once
+            // complete, so a cancelled or failed save leaves the saved states as they were.
+            await using (var stream = File.Create(TemporaryStateFilePath))
+            {
+                await JsonSerializer.SerializeAsync(
+                    stream,
+                    states.Values
+                        .OrderBy(item => item.WorkshopId)
+                        .ToList(),
+                    JsonOptions,
+                    cancellationToken);
+            }
+
+            File.Move(TemporaryStateFilePath, StateFilePath, overwrite: true);
         }
         finally
         {
@@ -195,8 +201,12 @@ public sealed class ModStateRepository : IModStateRepository
     {
         Directory.CreateDirectory(AppDataDataRoot);
 
-        await using var stream = File.Create(StateFilePath);
-        await JsonSerializer.SerializeAsync(stream, states, JsonOptions, cancellationToken);
+        await using (var stream = File.Create(TemporaryStateFilePath))
+        {
+            await JsonSerializer.SerializeAsync(stream, states, JsonOptions, cancellationToken);
+        }
+
+        File.Move(TemporaryStateFilePath, StateFilePath, overwrite: true);
     }
 
     private static async Task QuarantineCorruptStateFileAsync(CancellationToken cancellationToken)

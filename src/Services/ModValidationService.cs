@@ -142,9 +142,8 @@ public sealed class ModValidationService : IModValidationService
                 : string.Empty;
             var steamManifestMatches = HasMatchingSteamManifestId(expectedSteamManifestId, localSteamManifestId);
             var steamManifestMismatch = HasMismatchedSteamManifestId(expectedSteamManifestId, localSteamManifestId);
-            // An empty truth level counts as authoritative here, but BuildDetails checks only for
-            // the literal "authoritative". An Outdated result caused by a mismatch under an empty
-            // level therefore gets the freshness wording in its details, not the manifest wording.
+            // An empty truth level counts as authoritative here, and in BuildDetails, so an
+            // Outdated result caused by a mismatch under an empty level gets the manifest wording.
             var manifestTruthAuthoritative = useApiFreshness
                 && (IsAuthoritativeTruthLevel(mod.TruthLevel)
                     || string.IsNullOrWhiteSpace(mod.TruthLevel));
@@ -602,7 +601,7 @@ public sealed class ModValidationService : IModValidationService
 
         if (state == ModInstallState.Outdated)
         {
-            if (steamManifestMismatch && IsAuthoritativeTruthLevel(mod.TruthLevel))
+            if (steamManifestMismatch && (IsAuthoritativeTruthLevel(mod.TruthLevel) || string.IsNullOrWhiteSpace(mod.TruthLevel)))
             {
                 details.Add("Steam manifest does not match the authoritative server manifest.");
             }

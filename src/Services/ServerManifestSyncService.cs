@@ -62,7 +62,7 @@ public sealed class ServerManifestSyncService : IServerManifestSyncService
                 synced.Add(ApplyManifest(server, manifest));
                 _loggingService.Info($"Server manifest synchronized for '{server.Name}' from {server.ModManifestSource}.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 _loggingService.Error($"Server manifest sync failed for '{server.Name}'.", ex);
                 synced.Add(server);

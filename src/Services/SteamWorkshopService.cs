@@ -151,7 +151,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
         }
 
         IReadOnlyDictionary<string, bool> results = await QueueWorkshopDownloads(new[] { workshopId }, progress, cancellationToken);
-        return results.TryGetValue(workshopId, out bool success) && success;
+        return results.TryGetValue(workshopId.Trim(), out bool success) && success;
     }
 
     public async Task<IReadOnlyDictionary<string, bool>> QueueWorkshopDownloads(IReadOnlyCollection<string> workshopIds, IProgress<WorkshopDownloadProgress>? progress = null, CancellationToken cancellationToken = default)
@@ -726,8 +726,11 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
             return false;
         }
 
+        // A client that started but is not signed in is shut down here, so a failed check leaves
+        // no session open after the gate is released.
         if (!Steamworks.SteamClient.IsLoggedOn)
         {
+            TryShutdownSteamClient();
             failureReason = "Steam client is not logged in. Sign in to Steam and retry.";
             return false;
         }

@@ -268,10 +268,12 @@ public sealed partial class MainViewModel : ViewModelBase
             return;
         }
 
-        // ToDictionary throws on duplicate keys, so this relies on RequiredMods holding unique
-        // workshop IDs regardless of case.
+        // Null IDs are left out and the first mod of a repeated ID (regardless of case) is kept,
+        // so the lookup is built whatever the manifest holds.
         var currentLookup = server.Model.RequiredMods
-            .ToDictionary(mod => mod.WorkshopId, StringComparer.OrdinalIgnoreCase);
+            .Where(mod => mod.WorkshopId is not null)
+            .GroupBy(mod => mod.WorkshopId, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
         var queryRequiredMods = discoveredMods
             .Select((mod, index) =>
@@ -308,7 +310,10 @@ public sealed partial class MainViewModel : ViewModelBase
         if (!server.Model.UseQueryOnlyModDiscovery && server.Model.RequiredMods.Count > 0)
         {
             var mergedRequiredMods = new List<RequiredMod>();
-            var queryLookup = queryRequiredMods.ToDictionary(mod => mod.WorkshopId, StringComparer.OrdinalIgnoreCase);
+            // The query may report an ID twice; its first entry is the one merged.
+            var queryLookup = queryRequiredMods
+                .GroupBy(mod => mod.WorkshopId, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
             var manifestWorkshopIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var manifestMod in server.Model.RequiredMods.OrderBy(mod => mod.LoadOrder))

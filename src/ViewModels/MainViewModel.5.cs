@@ -677,7 +677,7 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 manifestRefresh = await RefreshServerManifestAsync(server, cancellationToken);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
             {
                 _loggingService.Warn("Manifest refresh failed before launch for '" + server.Name + "'. Using cached manifest if available. Reason: " + exception.Message);
                 // A failed refresh blocks the launch only when no cached mod list exists;

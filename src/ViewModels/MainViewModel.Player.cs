@@ -53,10 +53,11 @@ public sealed partial class MainViewModel
             if (snapshot == null)
             {
                 server.SetPlayerStatisticsError("Player statistics are not available for this server.");
-                return;
             }
-
-            server.ApplyPlayerStatistics(snapshot);
+            else
+            {
+                server.ApplyPlayerStatistics(snapshot);
+            }
         }
         catch (Exception ex)
         {

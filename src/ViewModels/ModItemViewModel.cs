@@ -198,10 +198,11 @@ public sealed class ModItemViewModel : ViewModelBase
         InstallState = result.InstallState;
         ResolvedPath = result.ResolvedPath;
         Details = result.Details;
-        // The State setter already raises this when the state changes. Raising it again covers a
-        // subscription-only change, which alters the "Missing" wording.
+        // The State setter already raises these when the state changes. Raising them again covers
+        // a subscription-only change, which alters the "Missing" wording and its colour.
         RaisePropertyChanged(nameof(StatusLabel));
         RaisePropertyChanged(nameof(EffectiveStatusLabel));
+        RaisePropertyChanged(nameof(StatusBrush));
         RaisePropertyChanged(nameof(CanStartDownload));
         RaisePropertyChanged(nameof(CanStopDownload));
         ReinstallCommand.RaiseCanExecuteChanged();

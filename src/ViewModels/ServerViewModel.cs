@@ -567,6 +567,8 @@ namespace FenriTra.App.ViewModels
             RaisePropertyChanged(nameof(ValidationSummary));
             RaisePropertyChanged(nameof(ModsHeaderText));
             RaisePropertyChanged(nameof(SubscribeButtonText));
+            RaisePropertyChanged(nameof(UnresolvedReportedModsCount));
+            RaisePropertyChanged(nameof(HasUnresolvedReportedMods));
             ModCountText = BuildModCountText();
             SubscribeModsCommand.RaiseCanExecuteChanged();
             RepairModsCommand.RaiseCanExecuteChanged();
@@ -610,7 +612,7 @@ namespace FenriTra.App.ViewModels
                 Model.IsPasswordProtected = result.IsPasswordProtected;
                 if (result.InferredModCount.HasValue)
                 {
-                    Model.ReportedModCount = result.InferredModCount;
+                    SetReportedModCount(result.InferredModCount);
                 }
 
                 // Negative ping values are ignored and the previous client ping is kept.

@@ -186,6 +186,42 @@ public class WorkshopTests
         Assert.EndsWith("Workshop content path is not configured.", result.Details);
     }
 
+    [Fact]
+    public async Task LaunchChoiceCancelledWhileTheStateFileIsWrittenKeepsEverySavedModState()
+    {
+        var stateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OrbitalForge", "FenriTra", "Data", "mod-state.json");
+        var ids = Enumerable.Range(1, 20_000).Select(id => id.ToString()).ToList();
+        // The older layout, rewritten in the current one on the first read.
+        TestEnvironment.WriteFile(stateFile, "{" + string.Join(",", ids.Select(id => $"\"mods:{id}\":{{}}")) + "}");
+        var profiles = new LaunchProfileService(new ModStateRepository());
+
+        // Over the older layout, then over the current one: the user cancels as soon as the file
+        // is cut short.
+        for (var pass = 0; pass < 2; pass++)
+        {
+            using var cancel = new CancellationTokenSource();
+            var length = new FileInfo(stateFile).Length;
+            var save = Task.Run(() => profiles.SetLaunchStateAsync("0", LaunchState.Disabled, cancel.Token));
+            while (!save.IsCompleted && new FileInfo(stateFile).Length >= length)
+            {
+            }
+
+            cancel.Cancel();
+            try
+            {
+                await save;
+            }
+            catch (OperationCanceledException)
+            {
+            }
+
+            var states = await new ModStateRepository().GetAllAsync();
+            Assert.Equal(ids.Count, ids.Count(states.ContainsKey));
+        }
+
+        File.Delete(stateFile);
+    }
+
     private static string UseSteamStandIn()
     {
         var root = TestEnvironment.NewFolder("steam");
