@@ -43,8 +43,8 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
             return;
         }
 
-        // Setting a flag for an ID that is not downloading is harmless; it is consumed the next
-        // time that ID is queued.
+        // Setting a flag for an ID that is not downloading is harmless; the next request for that
+        // ID drops it.
         _cancelRequestedWorkshops[workshopId.Trim()] = 1;
     }
 
@@ -176,6 +176,13 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
         {
             _loggingService.Debug("QueueWorkshopDownloads skipped because application shutdown is in progress.");
             return normalizedIds.ToDictionary(id => id, _ => false, StringComparer.OrdinalIgnoreCase);
+        }
+
+        // A stop left from an earlier batch, for an item that had already finished there, must not
+        // cancel this new request.
+        foreach (string id in normalizedIds)
+        {
+            _cancelRequestedWorkshops.TryRemove(id, out _);
         }
 
         AppSettings settings = await _appSettingsService.LoadAsync(cancellationToken);
@@ -615,7 +622,10 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
                 {
                     // This gives up to 4 minutes for the folder to appear on disk, checking once a
                     // second, because Steam can report completion before the files are visible.
-                    installedFolder = await WaitForInstalledWorkshopFolderAsync(settings, workshopId, DownloadVerificationTimeout, cancellationToken);
+                    // Without a content path there is no folder to wait for.
+                    installedFolder = string.IsNullOrWhiteSpace(settings.SteamWorkshopContentPath)
+                        ? null
+                        : await WaitForInstalledWorkshopFolderAsync(settings, workshopId, DownloadVerificationTimeout, cancellationToken);
                 }
                 catch (OperationCanceledException) when (IsCancelRequested(workshopId))
                 {

@@ -490,7 +490,8 @@ public sealed partial class MainViewModel : ViewModelBase
         var automatedRefreshCount = 0;
         var openedSteamCount = 0;
 
-        foreach (var server in Servers)
+        // A copy is walked, so a list refresh while this runs does not end the loop.
+        foreach (var server in Servers.ToList())
         {
             await EnsureServerRequiredModsLoadedAsync(server);
             // Servers whose query cannot return a mod list are skipped, so their mods are never

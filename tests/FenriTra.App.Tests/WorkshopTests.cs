@@ -165,6 +165,12 @@ public class WorkshopTests
         Assert.Equal(WorkshopDownloadStage.Skipped, canceled.Reports[^1].NormalizedStage);
         Assert.Equal("Download canceled by user.", canceled.Reports[^1].Message);
         Assert.False(Directory.Exists(Path.Combine(root, "steamapps", "workshop", "content", "221100", "2002")));
+
+        // A stop that comes after the download has ended does not cancel the next request; and
+        // with no content path set, a finished download waits for no folder.
+        service.RequestCancelDownload("2002");
+        Assert.True(await service.QueueWorkshopDownload("2002"));
+        Assert.True(await (await CreateSteamServiceAsync("")).QueueWorkshopDownload("2002").WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
     [Fact]
