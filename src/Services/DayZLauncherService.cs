@@ -145,15 +145,15 @@ public sealed class DayZLauncherService : ILauncherService
         var running = FindRunningDayZProcess();
         if (running is not null)
         {
-            var busy = $"DayZ is already running (PID {running.Id}). Close the running game before starting another one.";
-            _loggingService.Warn(busy);
+            var alreadyRunningMessage = $"DayZ is already running (PID {running.Id}). Close the running game before starting another one.";
+            _loggingService.Warn(alreadyRunningMessage);
             running.Dispose();
             return Task.FromResult(new LaunchResult
             {
                 Success = false,
                 ExecutablePath = executable,
                 Arguments = arguments,
-                Message = busy
+                Message = alreadyRunningMessage
             });
         }
 
@@ -393,8 +393,7 @@ public sealed class DayZLauncherService : ILauncherService
 
             var linkName = BuildUniqueJunctionName(mod, targetPath, activeLinkNames);
             var linkPath = Path.Combine(junctionRoot, linkName);
-            var linkReady = EnsureDirectoryJunction(junctionRoot, linkPath, targetPath);
-            if (linkReady)
+            if (EnsureDirectoryJunction(junctionRoot, linkPath, targetPath))
             {
                 // Keep a relative mod path inside the DayZ root.
                 preparedPaths.Add($"{JunctionRootFolderName}\\{linkName}");
@@ -418,8 +417,7 @@ public sealed class DayZLauncherService : ILauncherService
     {
         try
         {
-            var linkDirectories = Directory.EnumerateDirectories(junctionRoot);
-            foreach (var linkDirectory in linkDirectories)
+            foreach (var linkDirectory in Directory.EnumerateDirectories(junctionRoot))
             {
                 var name = Path.GetFileName(linkDirectory);
                 if (activeLinkNames.Contains(name))

@@ -123,9 +123,9 @@ public sealed class ModValidationService : IModValidationService
                 resolution.ResolvedPath,
                 remoteState.InstalledFolder,
                 lastKnownInstallFolder);
-            var localLastWriteUtc = resolvedPath is null ? (DateTimeOffset?)null : GetLatestWriteUtc(resolvedPath);
+            var localLastWriteUtc = resolvedPath is null ? null : GetLatestWriteUtc(resolvedPath);
             var localSteamState = ResolveLocalWorkshopState(settings, mod.WorkshopId);
-            var localSteamUpdatedAtUtc = localSteamState?.FreshnessUtc;
+            var localSteamUpdatedAtUtc = localSteamState?.InstalledUpdatedAtUtc;
             var localSteamManifestId = localSteamState?.SteamManifestId ?? string.Empty;
             // The newest of the folder write time and Steam's local install record is used, so a
             // fresh record from Steam is enough even when the copied files keep older timestamps.
@@ -523,14 +523,14 @@ public sealed class ModValidationService : IModValidationService
 
         return new LocalWorkshopState
         {
-            FreshnessUtc = entry.InstalledUpdatedAtUtc,
+            InstalledUpdatedAtUtc = entry.InstalledUpdatedAtUtc,
             SteamManifestId = entry.InstalledManifestId
         };
     }
 
     private sealed class LocalWorkshopState
     {
-        public DateTimeOffset? FreshnessUtc { get; init; }
+        public DateTimeOffset? InstalledUpdatedAtUtc { get; init; }
         public string SteamManifestId { get; init; } = string.Empty;
     }
 

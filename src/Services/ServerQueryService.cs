@@ -156,19 +156,19 @@ public sealed class ServerQueryService : IServerQueryService
     /// </summary>
     private async Task<byte[]> ReceiveAsync(UdpClient client, CancellationToken cancellationToken)
     {
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeout.CancelAfter(_timeout);
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        timeoutSource.CancelAfter(_timeout);
         var parts = new SortedDictionary<byte, byte[]>();
-        var count = 1;
-        while (parts.Count < count)
+        var packetCount = 1;
+        while (parts.Count < packetCount)
         {
-            var packet = (await client.ReceiveAsync(timeout.Token)).Buffer;
+            var packet = (await client.ReceiveAsync(timeoutSource.Token)).Buffer;
             if (BinaryPrimitives.ReadInt32LittleEndian(packet) == -1)
             {
                 return packet[4..];
             }
 
-            count = packet[8];
+            packetCount = packet[8];
             parts[packet[9]] = packet[12..];
         }
 

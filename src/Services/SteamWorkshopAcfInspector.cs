@@ -96,7 +96,7 @@ public static class SteamWorkshopAcfInspector
                 return null;
             }
 
-            var manifestPath = Path.Combine(appWorkshopRoot.FullName, "appworkshop_221100.acf");
+            var manifestPath = Path.Combine(appWorkshopRoot.FullName, $"appworkshop_{SteamAppManifestInspector.DayZAppId}.acf");
             return File.Exists(manifestPath) ? manifestPath : null;
         }
         catch
@@ -158,7 +158,7 @@ public static class SteamWorkshopAcfInspector
                 continue;
             }
 
-            var workshopParent = sectionPath[1];
+            var sectionName = sectionPath[1];
             var workshopId = sectionPath[2];
             if (workshopId.Length == 0 || !workshopId.All(char.IsDigit))
             {
@@ -173,13 +173,13 @@ public static class SteamWorkshopAcfInspector
                 entries[workshopId] = builder;
             }
 
-            if (string.Equals(workshopParent, InstalledSection, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(sectionName, InstalledSection, StringComparison.OrdinalIgnoreCase))
             {
                 ApplyInstalledSectionValue(builder, key, value);
                 continue;
             }
 
-            if (string.Equals(workshopParent, DetailsSection, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(sectionName, DetailsSection, StringComparison.OrdinalIgnoreCase))
             {
                 ApplyDetailsSectionValue(builder, key, value);
             }
@@ -252,14 +252,14 @@ public static class SteamWorkshopAcfInspector
     private static DateTimeOffset? ParseUnixSeconds(string rawValue)
     {
         // Zero and negative stamps count as unset rather than as the epoch.
-        if (!long.TryParse(rawValue, out var epoch) || epoch <= 0)
+        if (!long.TryParse(rawValue, out var unixSeconds) || unixSeconds <= 0)
         {
             return null;
         }
 
         try
         {
-            return DateTimeOffset.FromUnixTimeSeconds(epoch);
+            return DateTimeOffset.FromUnixTimeSeconds(unixSeconds);
         }
         catch
         {

@@ -13,7 +13,6 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
     private static readonly TimeSpan SteamworksDownloadHandoffTimeout = TimeSpan.FromMinutes(10);
     private static readonly TimeSpan SteamworksDownloadProgressDebounce = TimeSpan.FromMilliseconds(150);
 
-    private const string DayZAppId = "221100";
     private readonly ILoggingService _loggingService;
     private readonly IAppSettingsService _appSettingsService;
     private int _shutdownRequested;
@@ -193,7 +192,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
         }
 
         _loggingService.Info($"Starting Steam client workshop download for {normalizedIds.Count} items.");
-        IReadOnlyDictionary<string, bool> steamClientResults = await TryQueueSteamClientFallbackAsync(settings, normalizedIds, progress, cancellationToken);
+        IReadOnlyDictionary<string, bool> steamClientResults = await QueueSteamClientDownloadsAsync(settings, normalizedIds, progress, cancellationToken);
         int successCount = steamClientResults.Count(pair => pair.Value);
         _loggingService.Info($"Steam client workshop download completed for {successCount}/{normalizedIds.Count} items.");
 
@@ -353,7 +352,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
         }
     }
 
-    private async Task<IReadOnlyDictionary<string, bool>> TryQueueSteamClientFallbackAsync(AppSettings settings, IReadOnlyList<string> workshopIds, IProgress<WorkshopDownloadProgress>? progress, CancellationToken cancellationToken)
+    private async Task<IReadOnlyDictionary<string, bool>> QueueSteamClientDownloadsAsync(AppSettings settings, IReadOnlyList<string> workshopIds, IProgress<WorkshopDownloadProgress>? progress, CancellationToken cancellationToken)
     {
         // Every ID starts as false, so early returns and cancels leave a complete result map.
         Dictionary<string, bool> result = workshopIds.ToDictionary(id => id, _ => false, StringComparer.OrdinalIgnoreCase);
@@ -482,7 +481,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
             }
 
             DateTime lastProgressEmit = DateTime.MinValue;
-            double lastCallbackPercent = -1;
+            double lastReportedRawPercent = -1;
             bool isValidationPhase = false;
             using (CancellationTokenSource timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
@@ -547,22 +546,21 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
                             {
                                 isValidationPhase = true;
                             }
-                            else if (lastCallbackPercent >= 95 && rawPercent + 5 < lastCallbackPercent)
+                            else if (lastReportedRawPercent >= 95 && rawPercent + 5 < lastReportedRawPercent)
                             {
                                 isValidationPhase = true;
                             }
                         }
 
-                        string phaseLabel = isValidationPhase ? "Validating" : "Downloading";
                         // While validating, only a percent strictly between 0 and 100 is shown; 0
                         // or 100 gives null, which makes the bar indeterminate.
-                        double? displayPercent = phaseLabel == "Validating"
+                        double? displayPercent = isValidationPhase
                             ? rawPercent > 0 && rawPercent < 100 ? rawPercent : null
                             : percent;
-                        bool isIndeterminate = phaseLabel == "Validating" && displayPercent is null;
+                        bool isIndeterminate = isValidationPhase && displayPercent is null;
 
                         progress?.Report(
-                            phaseLabel == "Validating"
+                            isValidationPhase
                                 ? WorkshopDownloadProgress.Validating(
                                     workshopId,
                                     displayPercent.HasValue
@@ -583,7 +581,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
                         // This is updated only for updates that get past the debounce, so the drop
                         // check compares against the last reported value, not the last raw
                         // callback.
-                        lastCallbackPercent = rawPercent;
+                        lastReportedRawPercent = rawPercent;
                     }, 250, timeoutCts.Token);
                 }
                 catch (OperationCanceledException) when (IsCancelRequested(workshopId))
@@ -702,8 +700,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
             return;
         }
 
-        string updatedPath = steamApiDirectory + ";" + currentPath;
-        Environment.SetEnvironmentVariable("PATH", updatedPath, EnvironmentVariableTarget.Process);
+        Environment.SetEnvironmentVariable("PATH", steamApiDirectory + ";" + currentPath, EnvironmentVariableTarget.Process);
         _loggingService.ModDebug("STEAMWORKS added steam_api64 search path => " + steamApiDirectory);
     }
 
@@ -716,7 +713,7 @@ public sealed class SteamWorkshopService : ISteamWorkshopService
             {
                 // If Init throws, its message goes only to the debug log; the caller gets a fixed
                 // hint to start Steam.
-                Steamworks.SteamClient.Init(uint.Parse(DayZAppId), true);
+                Steamworks.SteamClient.Init(uint.Parse(SteamAppManifestInspector.DayZAppId), true);
                 _loggingService.ModDebug("STEAMWORKS SteamClient.Init completed.");
             }
             catch (Exception ex)
