@@ -77,9 +77,9 @@ public partial class App : Application
             else if (string.Equals(args[index], "--connect", StringComparison.OrdinalIgnoreCase))
             {
                 var endpoint = args[index + 1];
-                var separator = endpoint.LastIndexOf(':');
-                ipAddress = separator > 0 ? endpoint[..separator] : endpoint;
-                port = separator > 0 && int.TryParse(endpoint[(separator + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPort)
+                var separatorIndex = endpoint.LastIndexOf(':');
+                ipAddress = separatorIndex > 0 ? endpoint[..separatorIndex] : endpoint;
+                port = separatorIndex > 0 && int.TryParse(endpoint[(separatorIndex + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPort)
                     ? parsedPort
                     : null;
             }

@@ -488,7 +488,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         var originalSelection = SelectedServer;
         var automatedRefreshCount = 0;
-        var openedSteamCount = 0;
+        var manualDownloadCount = 0;
 
         // A copy is walked, so a list refresh while this runs does not end the loop.
         foreach (var server in Servers.ToList())
@@ -526,7 +526,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 }
                 else
                 {
-                    openedSteamCount++;
+                    manualDownloadCount++;
                 }
             }
 
@@ -543,8 +543,8 @@ public sealed partial class MainViewModel : ViewModelBase
         SelectedServer = originalSelection ?? Servers.FirstOrDefault();
         StatusText = automatedRefreshCount > 0
             ? $"Started {automatedRefreshCount} mod downloads across all servers"
-            : openedSteamCount > 0
-                ? $"Automatic download is unavailable for {openedSteamCount} mods across all servers. Use Open Steam on each mod for manual Workshop download."
+            : manualDownloadCount > 0
+                ? $"Automatic download is unavailable for {manualDownloadCount} mods across all servers. Use Open Steam on each mod for manual Workshop download."
                 : "All configured servers are already up to date";
     }
 
@@ -746,7 +746,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         var automatedRefreshCount = 0;
-        var openedSteamCount = 0;
+        var manualDownloadCount = 0;
 
         foreach (var mod in modsToRefresh)
         {
@@ -757,15 +757,15 @@ public sealed partial class MainViewModel : ViewModelBase
             }
             else
             {
-                openedSteamCount++;
+                manualDownloadCount++;
             }
         }
 
         // Any mod that could not be queued automatically needs a manual Steam download, so the
         // launch stops here.
-        if (openedSteamCount > 0)
+        if (manualDownloadCount > 0)
         {
-            StatusText = BuildLaunchBlockedMessage(server, openedSteamCount);
+            StatusText = BuildLaunchBlockedMessage(server, manualDownloadCount);
             RefreshSelectedServerUiState();
             return false;
         }

@@ -228,15 +228,15 @@ public sealed partial class MainViewModel : ViewModelBase
             return string.Empty;
         }
 
-        var endpoint = server.IP?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(endpoint))
+        var address = server.IP?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(address))
         {
             return string.Empty;
         }
 
         var gamePort = Math.Max(0, server.Port);
         var queryPort = Math.Max(0, server.QueryPort > 0 ? server.QueryPort : server.Port);
-        return $"{endpoint.ToUpperInvariant()}:{gamePort}:{queryPort}";
+        return $"{address.ToUpperInvariant()}:{gamePort}:{queryPort}";
     }
 
     private async Task SavePlayerNameAsync()
@@ -519,7 +519,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // Otherwise the mod would be lost with no way to reinstall it.
             if (Directory.Exists(mod.FolderPath))
             {
-                ApplyLocalModDeletingProgress(mod, "Removing local mod files...", "#ffb14a");
+                ApplyLocalModDeletingProgress(mod, "Removing local mod files...", StatusBrushCaution);
                 _loggingService.ModDebug("REPAIR local delete-start mod=" + mod.Name + " path=" + mod.FolderPath);
                 await DeleteDirectoryAsync(mod.FolderPath);
                 _loggingService.ModDebug("REPAIR local delete-complete mod=" + mod.Name + " path=" + mod.FolderPath);
@@ -532,14 +532,14 @@ public sealed partial class MainViewModel : ViewModelBase
             }
 
             ApplyLocalModQueuedProgress(mod, "Waiting for Workshop download output...");
-            var progress = new Progress<WorkshopDownloadProgress>(progress => ApplyLocalWorkshopDownloadProgress(mod, progress));
-            var automatedRefresh = await _steamWorkshopService.QueueWorkshopDownload(mod.WorkshopId, progress);
-            _loggingService.ModDebug($"REPAIR local queued={automatedRefresh} mod={mod.Name} workshopId={mod.WorkshopId}");
-            if (!automatedRefresh)
+            var progress = new Progress<WorkshopDownloadProgress>(update => ApplyLocalWorkshopDownloadProgress(mod, update));
+            var downloadQueued = await _steamWorkshopService.QueueWorkshopDownload(mod.WorkshopId, progress);
+            _loggingService.ModDebug($"REPAIR local queued={downloadQueued} mod={mod.Name} workshopId={mod.WorkshopId}");
+            if (!downloadQueued)
             {
                 ApplyAutomaticDownloadUnavailableStatus(mod);
             }
-            if (automatedRefresh)
+            if (downloadQueued)
             {
                 ApplyLocalModWaitingForSteamStatus(mod, "Workshop download queued. Waiting for install...");
             }
@@ -552,12 +552,12 @@ public sealed partial class MainViewModel : ViewModelBase
             // before the download finishes.
             await LoadLocalModsAsync();
 
-            if (automatedRefresh && SelectedServer != null)
+            if (downloadQueued && SelectedServer != null)
             {
                 ScheduleSelectedServerValidationRefreshAsync(SelectedServer, $"local-repair:{mod.WorkshopId}", 4000);
             }
 
-            StatusText = automatedRefresh
+            StatusText = downloadQueued
                 ? $"Steam download started for {mod.Name}. Waiting for install..."
                 : $"Automatic repair download is unavailable for {mod.Name}. Use the Steam button if needed.";
         }

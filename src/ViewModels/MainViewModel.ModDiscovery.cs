@@ -383,7 +383,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // The list is replaced only when the workshop-ID order or a Name/FolderName differs
             // from the manifest order. Zip stops at the shorter list, so a length difference is
             // caught by the explicit count check, not by the pairwise comparison.
-            var orderChanged = mergedOrderIds.Count != manifestOrderIds.Count
+            var mergedListChanged = mergedOrderIds.Count != manifestOrderIds.Count
                 || !mergedOrderIds.SequenceEqual(manifestOrderIds, StringComparer.OrdinalIgnoreCase)
                 || server.Model.RequiredMods
                     .OrderBy(mod => mod.LoadOrder)
@@ -391,7 +391,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         !string.Equals(incoming.Name, existing.Name, StringComparison.Ordinal)
                         || !string.Equals(incoming.FolderName, existing.FolderName, StringComparison.Ordinal))
                     .Any(changed => changed);
-            if (orderChanged)
+            if (mergedListChanged)
             {
                 server.ReplaceRequiredMods(mergedRequiredMods);
                 _loggingService.Info($"Merged query-discovered mods into manifest list for {server.Name}: manifest={server.Model.RequiredMods.Count}, query={queryRequiredMods.Count}, merged={mergedRequiredMods.Count}.");

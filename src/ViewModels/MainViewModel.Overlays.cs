@@ -596,18 +596,18 @@ public sealed partial class MainViewModel
     /// </summary>
     private async void OnSettingsCloseRequested(object? sender, bool? result)
     {
-        if (sender is not SettingsViewModel settings)
+        if (sender is not SettingsViewModel editor)
         {
             return;
         }
 
         // Unsubscribing first makes a second close request from the same editor a no-op.
-        settings.CloseRequested -= OnSettingsCloseRequested;
+        editor.CloseRequested -= OnSettingsCloseRequested;
         try
         {
             if (result == true)
             {
-                await ApplySettingsAsync(settings);
+                await ApplySettingsAsync(editor);
             }
         }
         catch (Exception ex)

@@ -543,14 +543,14 @@ public sealed partial class MainViewModel : ViewModelBase
             return Array.Empty<ServerViewModel>();
         }
 
-        var loadedServers = FilteredServers.ToList();
-        if (loadedServers.Count == 0)
+        var visibleServers = FilteredServers.ToList();
+        if (visibleServers.Count == 0)
         {
             // With no filtered servers, only the selected server is pinged, if there is one.
             return SelectedServer is null ? Array.Empty<ServerViewModel>() : new[] { SelectedServer };
         }
 
-        var targetCount = Math.Min(Math.Max(1, maxTargets), loadedServers.Count);
+        var targetCount = Math.Min(Math.Max(1, maxTargets), visibleServers.Count);
 
         var targets = new List<ServerViewModel>(targetCount);
         var seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -561,16 +561,16 @@ public sealed partial class MainViewModel : ViewModelBase
         AddPingTargetServer(FindLoadedServerById(LastConnectedServerId) ?? LastConnectedServerPreview, targets, seenIds);
 
         // The start index is clamped because the list may have shrunk since the last pass.
-        var startIndex = Math.Clamp(_nextPagePingServerIndex, 0, Math.Max(0, loadedServers.Count - 1));
-        for (var offset = 0; offset < loadedServers.Count && targets.Count < targetCount; offset++)
+        var startIndex = Math.Clamp(_nextPagePingServerIndex, 0, Math.Max(0, visibleServers.Count - 1));
+        for (var offset = 0; offset < visibleServers.Count && targets.Count < targetCount; offset++)
         {
-            var server = loadedServers[(startIndex + offset) % loadedServers.Count];
+            var server = visibleServers[(startIndex + offset) % visibleServers.Count];
             AddPingTargetServer(server, targets, seenIds);
         }
 
         // The cursor moves on by targetCount, wrapping around the list. With 20 servers, a start
         // of 16 and 8 targets, the next pass starts at 4.
-        _nextPagePingServerIndex = (startIndex + targetCount) % loadedServers.Count;
+        _nextPagePingServerIndex = (startIndex + targetCount) % visibleServers.Count;
         return targets;
     }
 
@@ -628,8 +628,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // catalog. Any failure clears the preview instead of keeping old data.
         try
         {
-            var serverStub = new LauncherServer { Id = serverId };
-            var details = await _serverCatalogService.LoadServerDetailsAsync(serverStub, cancellationToken);
+            var details = await _serverCatalogService.LoadServerDetailsAsync(new LauncherServer { Id = serverId }, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
             if (!HasUsableServerDetails(details))
@@ -763,12 +762,12 @@ public sealed partial class MainViewModel : ViewModelBase
         _loggingService.Info($"Manual verify found {modsToRefresh.Count} mod(s) needing update for '{server.Name}'; starting download.");
         ShowServerValidationIndicator(server, $"Updating {modsToRefresh.Count} mod(s)...", 60d, true, true);
         cancellationToken.ThrowIfCancellationRequested();
-        var queued = await QueueWorkshopDownloadsWithProgressAsync(modsToRefresh);
+        var queueResults = await QueueWorkshopDownloadsWithProgressAsync(modsToRefresh);
         cancellationToken.ThrowIfCancellationRequested();
 
         // A mod counts as started only if the queue result has it marked true. Missing ids count
         // as not started.
-        var startedCount = modsToRefresh.Count(mod => queued.TryGetValue(mod.WorkshopId, out var isQueued) && isQueued);
+        var startedCount = modsToRefresh.Count(mod => queueResults.TryGetValue(mod.WorkshopId, out var isQueued) && isQueued);
         _loggingService.ModDebug($"VALIDATE manual-download server={server.Name} requested={modsToRefresh.Count} started={startedCount}");
 
         ShowServerValidationIndicator(server, "Rechecking updated mods...", 90d, true, true);

@@ -341,7 +341,7 @@ public sealed partial class MainViewModel : ViewModelBase
             }
 
             var automatedRefreshCount = 0;
-            var openedSteamCount = 0;
+            var manualDownloadCount = 0;
             var queueResults = await QueueWorkshopDownloadsWithProgressAsync(modsToRefresh);
             foreach (var mod in modsToRefresh)
             {
@@ -353,7 +353,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 }
                 else
                 {
-                    openedSteamCount++;
+                    manualDownloadCount++;
                 }
             }
 
@@ -364,9 +364,9 @@ public sealed partial class MainViewModel : ViewModelBase
                 // changed on disk.
                 await ValidateSelectedServerCoreAsync(queueMissingOrOutdated: false, expectedSelectionVersion: _selectedServerValidationVersion, includeQueryDiscovery: true);
             }
-            else if (openedSteamCount > 0)
+            else if (manualDownloadCount > 0)
             {
-                StatusText = $"Automatic download is unavailable for {openedSteamCount} mods on {server.Name}. Use the Steam button for manual Workshop access.";
+                StatusText = $"Automatic download is unavailable for {manualDownloadCount} mods on {server.Name}. Use the Steam button for manual Workshop access.";
             }
         }
         catch (Exception ex)
@@ -492,7 +492,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 }
 
                 var automatedRefreshCount = 0;
-                var openedSteamCount = 0;
+                var manualDownloadCount = 0;
 
                 var failedDownloadCount = 0;
                 _loggingService.ModDebug("REPAIR bulk queue-start server=" + server.Name + " ids=" + string.Join(",", modsReadyToQueue.Select(mod => mod.WorkshopId)));
@@ -514,7 +514,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     }
                     else
                     {
-                        openedSteamCount++;
+                        manualDownloadCount++;
                         ApplyAutomaticDownloadUnavailableStatus(mod);
                         _loggingService.ModDebug("REPAIR bulk manual-action-needed mod=" + mod.Name + " workshopId=" + mod.WorkshopId);
                     }
@@ -522,8 +522,8 @@ public sealed partial class MainViewModel : ViewModelBase
 
                 if (automatedRefreshCount > 0)
                 {
-                    StatusText = openedSteamCount > 0
-                        ? $"Steam download started for {automatedRefreshCount} mods on {server.Name}. Open Steam is still required for {openedSteamCount} mods."
+                    StatusText = manualDownloadCount > 0
+                        ? $"Steam download started for {automatedRefreshCount} mods on {server.Name}. Open Steam is still required for {manualDownloadCount} mods."
                         : $"Steam download started for {automatedRefreshCount} mods on {server.Name}. Waiting for install...";
                     ShowRepairIndicator(server, "Steam download started in the Steam client. The launcher will recheck shortly.", 100, indeterminate: false);
                     _loggingService.Info($"Bulk repair queued {automatedRefreshCount} downloads for server '{server.Name}'. Delayed client-only validation refresh scheduled.");
@@ -532,9 +532,9 @@ public sealed partial class MainViewModel : ViewModelBase
                     ScheduleSelectedServerClientValidationRefreshAsync(server, "bulk-repair", 4000);
                     await ClearRepairIndicatorAfterDelayAsync(3500);
                 }
-                else if (openedSteamCount > 0)
+                else if (manualDownloadCount > 0)
                 {
-                    StatusText = $"Automatic download is unavailable for {openedSteamCount} mods on {server.Name}. Use Open Steam for manual Workshop download.";
+                    StatusText = $"Automatic download is unavailable for {manualDownloadCount} mods on {server.Name}. Use Open Steam for manual Workshop download.";
                     ShowRepairIndicator(server, "Automatic repair is unavailable for some mods. Open Steam manually.", 100, indeterminate: false);
                     await ClearRepairIndicatorAfterDelayAsync(1800);
                 }

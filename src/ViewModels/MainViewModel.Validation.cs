@@ -462,12 +462,12 @@ public sealed partial class MainViewModel
             }
 
             var key = NormalizeServerMergeKey(candidate.Model);
-            var basic = !string.IsNullOrWhiteSpace(candidate.IpAddress) && candidate.Port > 0
+            var normalizedAddress = !string.IsNullOrWhiteSpace(candidate.IpAddress) && candidate.Port > 0
                 ? candidate.IpAddress.Trim().ToLowerInvariant()
                 : string.Empty;
-            if (!string.IsNullOrWhiteSpace(basic))
+            if (!string.IsNullOrWhiteSpace(normalizedAddress))
             {
-                key = $"addr:{basic}:{candidate.Port}";
+                key = $"addr:{normalizedAddress}:{candidate.Port}";
             }
 
             if (seenKeys.Add(key))

@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             // Reports for IDs outside this batch are ignored. Grouping is case-insensitive, so
             // casing differences in the service's IDs still match.
-            if (!groups.TryGetValue(update.WorkshopId, out var snapshot))
+            if (!groups.TryGetValue(update.WorkshopId, out var groupMods))
             {
                 return;
             }
@@ -230,12 +230,12 @@ public sealed partial class MainViewModel : ViewModelBase
             // UpdateLiveDownloadStatusText runs.
             latestProgressById[update.WorkshopId] = WorkshopDownloadProgress.Snapshot(update);
             UpdateLiveDownloadStatusText(
-                snapshot[0],
+                groupMods[0],
                 update,
                 orderedWorkshopIds,
                 groups,
                 latestProgressById);
-            foreach (var mod in snapshot)
+            foreach (var mod in groupMods)
             {
                 ApplyWorkshopDownloadProgress(mod, update);
             }

@@ -220,9 +220,9 @@ public sealed class ModItemViewModel : ViewModelBase
     {
         // A null percent means no determinate bar. Out-of-range values are clamped, so 150 becomes
         // 100 and -5 becomes 0.
-        var normalized = percent is null ? 0d : Math.Clamp(percent.Value, 0d, 100d);
+        var clampedPercent = percent is null ? 0d : Math.Clamp(percent.Value, 0d, 100d);
         _hasDownloadProgress = percent is not null;
-        _downloadProgressPercent = normalized;
+        _downloadProgressPercent = clampedPercent;
         _isDownloadProgressIndeterminate = isIndeterminate;
         // By default a progress update blocks a new start and allows stop. A caller must pass
         // false to change that.
@@ -350,11 +350,11 @@ public sealed class ModItemViewModel : ViewModelBase
 
         // Takes the first letter of at most two words split on space, '-' or '_'. For example,
         // "community-framework" gives "CF" and "Expansion" gives "E".
-        var chars = name.Split(new[] { ' ', '-', '_' }, StringSplitOptions.RemoveEmptyEntries)
+        var initials = name.Split(new[] { ' ', '-', '_' }, StringSplitOptions.RemoveEmptyEntries)
             .Take(2)
             .Select(part => char.ToUpperInvariant(part[0]))
             .ToArray();
-        return chars.Length > 0 ? new string(chars) : "MOD";
+        return initials.Length > 0 ? new string(initials) : "MOD";
     }
 
     private static string BuildAccentBrush(string workshopId)
@@ -373,8 +373,7 @@ public sealed class ModItemViewModel : ViewModelBase
         }
 
         string[] palette = ["#456B87", "#6B5A45", "#4C6B45", "#6B4545", "#5B4D78", "#466864"];
-        var index = Math.Abs(hash) % palette.Length;
-        return palette[index];
+        return palette[Math.Abs(hash) % palette.Length];
     }
 
 }

@@ -732,8 +732,8 @@ namespace FenriTra.App.ViewModels
                 return Model.ReportedModCount is > 0 ? $"{Model.ReportedModCount} mods" : "mods unknown";
             }
 
-            var reportedCount = Mods.Count > 0 ? Mods.Count : (Model.ReportedModCount ?? 0);
-            return reportedCount > 0 ? $"{reportedCount} mods" : "0 mods";
+            var displayedCount = Mods.Count > 0 ? Mods.Count : (Model.ReportedModCount ?? 0);
+            return displayedCount > 0 ? $"{displayedCount} mods" : "0 mods";
         }
 
         private long? ResolveDisplayedPingMilliseconds()
